@@ -20,6 +20,9 @@ namespace CyriBex.Skills
         /// <summary>A power start while restoring a saved passive is not played.</summary>
         public static bool PlayPowerStart(bool restoringPassive) { return !restoringPassive; }
 
+        /// <summary>A cast copy this code added that has run out is put back as the passive.</summary>
+        public static bool RestoreExpiredPower(bool added, float ttl, bool present) { return added && ttl > 0f && !present; }
+
         /// <summary>NaN falls back to the default range; anything else is clamped to the bounds.</summary>
         public static float ClampRange(float range)
         {
