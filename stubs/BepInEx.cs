@@ -170,8 +170,6 @@ namespace BepInEx.Configuration
             return removed;
         }
 
-        public IEnumerable<ConfigDefinition> OrphanKeys => OrphanedEntries.Keys.ToList();
-
         public void Reload()
         {
             string section = "";

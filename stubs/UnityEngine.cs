@@ -22,8 +22,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && destroyed; }
         public override int GetHashCode() { return base.GetHashCode(); }
-        public int GetInstanceID() { return RuntimeHelpers(this); }
-        static int RuntimeHelpers(object o) { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o); }
+        public int GetInstanceID() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
         public override string ToString() { return name; }
 
         public static void Destroy(Object obj) { DestroyImmediate(obj); }
@@ -49,7 +48,6 @@ namespace UnityEngine
             obj.destroyed = true;
         }
         public static void DontDestroyOnLoad(Object obj) { }
-        public static T Instantiate<T>(T original) where T : Object { return original; }
         public static T FindFirstObjectByType<T>() where T : Object
         {
             foreach (var go in GameObject.All.ToList())
@@ -103,6 +101,7 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
+        public T[] GetComponents<T>() { return Components.OfType<T>().ToArray(); }
         public Component GetComponent(Type type) { return Components.FirstOrDefault(type.IsInstanceOfType); }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(); }

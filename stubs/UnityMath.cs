@@ -63,13 +63,6 @@ namespace UnityEngine
             var n = axis.normalized;
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
         }
-        public static Quaternion LookRotation(Vector3 forward)
-        {
-            var f = forward.normalized;
-            float yaw = (float)Math.Atan2(f.x, f.z) * Mathf.Rad2Deg, pitch = -(float)Math.Asin(Mathf.Clamp(f.y, -1, 1)) * Mathf.Rad2Deg;
-            return Euler(pitch, yaw, 0);
-        }
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up) { return LookRotation(forward); }
         public static Quaternion operator *(Quaternion a, Quaternion b)
         {
             return new Quaternion(a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y, a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
@@ -149,7 +142,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// Stand-in ground: anything registered here blocks a line that passes below its height.
+        /// Stand-in ground: when set, it answers whether a line from start to end hits something.
         public static Func<Vector3, Vector3, bool> Blocks;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
         {
@@ -168,15 +161,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         public static int GetMask(params string[] names) { int m = 0; foreach (var n in names) m |= 1 << (Math.Abs(n.GetHashCode()) % 31); return m; }
-        public static int NameToLayer(string name) { return Math.Abs(name.GetHashCode()) % 31; }
     }
 
-    public enum KeyCode { None, Escape, Return, Tab, Space, Mouse0, Mouse1, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, K, J, L, I, P }
-
-    public static class Input
-    {
-        public static bool GetKeyDown(KeyCode key) { return false; }
-        public static bool GetKey(KeyCode key) { return false; }
-        public static Vector3 mousePosition;
-    }
 }

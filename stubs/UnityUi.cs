@@ -58,13 +58,9 @@ namespace UnityEngine.EventSystems
             var old = currentSelectedGameObject;
             if (old == go) return;
             currentSelectedGameObject = go;
-            if (old != null) foreach (var h in old.GetComponentsInChildren<IDeselectHandler>()) h.OnDeselect(new BaseEventData());
+            if (old != null) foreach (var h in old.GetComponents<IDeselectHandler>()) h.OnDeselect(new BaseEventData());
             if (go != null) foreach (var h in go.GetComponents<ISelectHandler>()) h.OnSelect(new BaseEventData());
         }
-    }
-    internal static class Ext
-    {
-        public static T[] GetComponents<T>(this GameObject go) { return go.Components.OfType<T>().ToArray(); }
     }
 }
 
