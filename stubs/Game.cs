@@ -2,6 +2,7 @@
 // just enough behaviour that the mod's code runs through them. Members private in the game are public here.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -335,6 +336,7 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
+            public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType;
             public float m_food;
             public float m_foodStamina;
@@ -348,6 +350,8 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torso, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
 
         public SharedData m_shared = new SharedData();
+        public int m_variant;
+        public Sprite GetIcon() { return m_shared.m_icons == null || m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)]; }
         public int m_stack = 1;
         public int m_quality = 1;
         public GameObject m_dropPrefab;
@@ -364,6 +368,17 @@ public class Fish : MonoBehaviour
     public ZNetView m_nview;
     public ItemDrop m_itemDrop;
     public bool m_waypointFF;
+    public float m_baitRange = 10f;
+    public List<BaitSetting> m_baits = new List<BaitSetting>();
+    public FishingFloat m_failedBait;
+    public float m_swimTimer;
+    public ItemDrop m_pickupItem;
+
+    public class BaitSetting
+    {
+        public ItemDrop m_bait;
+        public float m_chance;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(Humanoid character) { return character != null && character.Pickup(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -376,6 +391,7 @@ public class FishingFloat : MonoBehaviour
 {
     public ZNetView m_nview;
     public Fish m_nibbler;
+    public ItemDrop.ItemData m_bait;
     public float m_nibbleTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate() { }
@@ -619,13 +635,31 @@ public class ZDOMan
     public static ZDOMan instance;
 }
 
+/// A package of values read back in the order they were written.
 public class ZPackage
 {
     public List<object> m_items = new List<object>();
     public int m_read;
+    public ZPackage() { }
+    public ZPackage(ZPackage other) { m_items = other.m_items.ToList(); }
+    public void Write(object value) { m_items.Add(value); }
+    public void Write(ZPackage pkg) { m_items.Add(new ZPackage(pkg)); }
+    public int Size() { return m_items.Count; }
+    public int GetPos() { return m_read; }
+    public void SetPos(int pos) { m_read = pos; }
+    T Read<T>() { if (m_read >= m_items.Count) throw new EndOfStreamException(); return (T)m_items[m_read++]; }
+    public long ReadLong() { return Read<long>(); }
+    public int ReadInt() { return Read<int>(); }
+    public ushort ReadUShort() { return Read<ushort>(); }
+    public float ReadSingle() { return Read<float>(); }
+    public bool ReadBool() { return Read<bool>(); }
+    public string ReadString() { return Read<string>(); }
+    public ZDOID ReadZDOID() { return Read<ZDOID>(); }
+    public Vector3 ReadVector3() { return Read<Vector3>(); }
+    public ZPackage ReadPackage() { return new ZPackage(Read<ZPackage>()); }
 }
 
-public class ZRpc { }
+public class ZRpc { public long m_peerID; }
 
 public class ZRoutedRpc
 {

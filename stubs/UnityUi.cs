@@ -7,6 +7,18 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public class RectOffset { public int left, right, top, bottom; public RectOffset() { } public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; } }
+    /// Screen and rect conversions with no camera: screen points are the canvas's own units.
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) { return new Vector2(worldPoint.x, worldPoint.y); }
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = screenPoint - new Vector2(rect.position.x, rect.position.y);
+            return true;
+        }
+    }
     public class Sprite : Object { }
     public class Texture2D : Object { }
     public class Camera : Behaviour { public static Camera main; }
@@ -69,10 +81,23 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour { public Color color = Color.white; public bool raycastTarget = true; public RectTransform rectTransform => transform as RectTransform; }
     public class Image : Graphic { public Sprite sprite; public float fillAmount = 1f; public enum Type { Simple, Sliced, Filled } public Type type; public bool preserveAspect; }
     public class Text : Graphic { public string text = ""; public int fontSize = 14; }
+    public class LayoutGroup : Behaviour { public RectOffset padding = new RectOffset(); public TextAnchor childAlignment; }
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing;
+        public bool childControlWidth, childControlHeight, childForceExpandWidth = true, childForceExpandHeight = true;
+    }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class GridLayoutGroup : LayoutGroup { public int constraintCount; public Vector2 cellSize, spacing; }
+    public class ContentSizeFitter : Behaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode horizontalFit, verticalFit; }
+    /// Without a renderer there is no layout pass to run; sizes stay as set.
+    public static class LayoutRebuilder { public static void ForceRebuildLayoutImmediate(RectTransform rect) { } }
     public class LayoutElement : Behaviour { public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1; public bool ignoreLayout; }
     public class Selectable : Behaviour
     {
         public bool interactable = true;
+        public Graphic targetGraphic;
         public void Select() { EventSystems.EventSystem.current?.SetSelectedGameObject(gameObject); }
     }
     public class Button : Selectable
@@ -115,6 +140,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { Left, Center, Right, TopLeft, Top, MidlineLeft, Midline, MidlineRight, BottomLeft }
     public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextWrappingModes { NoWrap, Normal }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
     public class TMP_Text : UnityEngine.UI.Graphic
     {
@@ -123,7 +149,8 @@ namespace TMPro
         public TextAlignmentOptions alignment;
         public TextOverflowModes overflowMode;
         public FontStyles fontStyle;
-        public bool enableWordWrapping = true, richText = true, textWrappingMode;
+        public bool enableWordWrapping = true, richText = true;
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public float preferredHeight => fontSize * 1.2f * (1 + text.Count(ch => ch == '\n'));
         public float preferredWidth => fontSize * 0.5f * text.Length;
         public void SetText(string value) { text = value; }
