@@ -248,6 +248,17 @@ namespace CyriBex.Skills
             return effect != null && PowerMasteryRules.Known(effect.name) ? effect : null;
         }
 
+        /// <summary>The native resistances of a power's own asset, as the totals line reads them.</summary>
+        internal static Func<Stat, float> NativeResistance(string power)
+        {
+            return NativeResistance(ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(power.GetStableHashCode()));
+        }
+
+        internal static Func<Stat, float> NativeResistance(StatusEffect asset)
+        {
+            return stat => PowerStatRules.NativeResistance(asset as SE_Stats, stat);
+        }
+
         internal static void Attach(GameObject target, Func<string> power, bool selectionOnly = false)
         {
             var tip = target.AddComponent<PowerTooltip>();
@@ -311,7 +322,7 @@ namespace CyriBex.Skills
                     lines = effect == null ? new[] { PowerPresentationRules.Boss(power), Mastery.Append(power, null) } : new[]
                     {
                         PowerPresentationRules.RowName(Localization.instance.Localize(effect.m_name),
-                            PassivePowers.Level(player, power)),
+                            PassivePowers.Level(player, power), null),
                         Localization.instance.Localize(effect.GetTooltipString()),
                     };
                 }

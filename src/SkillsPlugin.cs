@@ -48,7 +48,7 @@ public class SkillsPlugin : BaseUnityPlugin
         SkillsInventory.Init(s);
         // The power HUD starts only when the Hud panel surface may be used.
         if (PanelOwners.CanUse(PanelSurface.Hud)) PowerHud.Init(s);
-        SkillGainFeed.Init(Config);
+        SkillGainFeed.Init(s);
         CatchUp.Init(s);
         SkillPerks.Init();
         ResourceStrikes.Init();

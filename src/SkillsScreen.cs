@@ -739,7 +739,7 @@ public static class SkillsScreen
                         // without waiting up to 0.5 s for Update.
                         Refresh();
                     });
-                PowerTooltip.Attach(attune.gameObject, () => id, dynamicOnly: true);
+                PowerTooltip.Attach(attune.gameObject, () => id, selectionOnly: true);
                 _rows.Add(new PowerRow { Id = id, Row = row, Progress = bar, Toggle = attune });
             }
             if (_rows.Count == 0)
@@ -770,7 +770,7 @@ public static class SkillsScreen
             var earned = PassivePowers.Earned(player);
             var active = PassivePowers.Active(player);
             // An attune limit of 0 is shown as ∞.
-            _heading.SetMeta(active.Count + " / " + (PassivePowers.AttuneLimit == 0 ? "∞" : PassivePowers.AttuneLimit.ToString(CultureInfo.InvariantCulture)));
+            _heading.SetMeta(active.Count + " / " + (PassivePowers.AttuneLimit == 0 ? "∞" : PassivePowers.AttuneLimit?.ToString(CultureInfo.InvariantCulture)));
             _effect.Set("+" + ProgressivePowers.EffectBonusPercent.ToString("0", CultureInfo.InvariantCulture) + "%");
             _duration.Set("+" + ProgressivePowers.DurationBonusPercent.ToString("0", CultureInfo.InvariantCulture) + "%");
             _cooldown.Set("-" + ProgressivePowers.CooldownBonusPercent.ToString("0", CultureInfo.InvariantCulture) + "%");

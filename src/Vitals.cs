@@ -232,6 +232,9 @@ namespace CyriBex.Skills
             _syncPending = true;
         }
 
+        /// <summary>Stamina cost multiplier from skill perks for one stat.</summary>
+        internal static float PerksFactor(Stat stat, Player player) { return 1f - SkillPerks.CostShare(stat); }
+
         private static void PresenceChanged(ServerPresence presence) { Sync(); }
         private static void RequestSync() { _syncPending = true; }
 

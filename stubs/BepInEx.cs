@@ -204,3 +204,20 @@ namespace BepInEx.Configuration
         }
     }
 }
+
+namespace HarmonyLib
+{
+    using System.Reflection;
+
+    /// The loader ships its own Harmony build, which adds these two members to the NuGet package's Harmony.
+    public static class LoaderHarmonyExtensions
+    {
+        /// Applies the patches declared on one class.
+        public static void PatchAll(this Harmony harmony, Type type)
+        {
+            harmony.CreateClassProcessor(type).Patch();
+        }
+
+        public static void UnpatchSelf(this Harmony harmony) { harmony.UnpatchAll(harmony.Id); }
+    }
+}

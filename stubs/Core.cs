@@ -19,11 +19,13 @@ namespace CyriBex.Core
     /// Player stats that several modules add to; StatCaps keeps one row per value.
     public enum Stat
     {
-        MovementSpeed, MoveSpeed, CarryWeight, AttackDamage, DamageBonus, AttackStamina, ToolDiscount, WorkSpeed,
+        MovementSpeed, CarryWeight, AttackDamage, DamageBonus, AttackStamina, ToolDiscount, WorkSpeed,
         RunStamina, RunStaminaGain, JumpStamina, JumpStaminaGain, SwimStamina, SwimGain, SneakStamina, SneakGain,
-        Sneak, DodgeStamina, Block, BlockGain, Stagger, StaggerReduction, FallDamage, AllResistance,
-        FireResist, FrostResist, LightningResist, PoisonResist,
-        FireResistance, FrostResistance, LightningResistance, PoisonResistance, Value
+        DodgeStamina, Block, BlockGain, Stagger, StaggerReduction, FallDamage, AllResistance,
+        FireResistance, FrostResistance, LightningResistance, PoisonResistance, Value,
+        // Older names of the same rows.
+        MoveSpeed = MovementSpeed, Sneak = SneakStamina,
+        FireResist = FireResistance, FrostResist = FrostResistance, LightningResist = LightningResistance, PoisonResist = PoisonResistance
     }
 
     public enum StatSource { Equipment, World }
@@ -249,8 +251,8 @@ namespace CyriBex.Core
     {
         /// Raised when the server's set of modules changes; the revision counts the changes.
         public static int ModuleRevision;
-        public static event Action PresenceChanged;
-        public static void Changed() { ModuleRevision++; PresenceChanged?.Invoke(); }
+        public static event Action<ServerPresence> PresenceChanged;
+        public static void Changed(ServerPresence presence) { ModuleRevision++; PresenceChanged?.Invoke(presence); }
     }
 
     /// Adds from each module to one player stat, and the factor that applies them.
@@ -283,7 +285,7 @@ namespace CyriBex.Core
     public static class StatCaps
     {
         public class Row { public Stat Stat; public float Min = -1f, Max = 1f; }
-        public static readonly List<Row> Rows = Enum.GetValues(typeof(Stat)).Cast<Stat>().Select(s => new Row { Stat = s }).ToList();
+        public static readonly List<Row> Rows = Enum.GetValues(typeof(Stat)).Cast<Stat>().Distinct().OrderBy(s => (int)s).Select(s => new Row { Stat = s }).ToList();
 
         public static float Source(Stat stat, StatSource source, float share)
         {
@@ -360,7 +362,8 @@ namespace CyriBex.Core
         public static Sprite Get(ItemDrop.ItemData item) { return item == null ? null : item.GetIcon(); }
     }
 
-    public class ServerPresence { }
+    /// The modules a server reports it runs.
+    public class ServerPresence { public readonly HashSet<string> Modules = new HashSet<string>(); }
 
     public enum DockZone { LowerLeft, LowerRight, UpperLeft, UpperRight }
 

@@ -30,6 +30,8 @@ public class Skills : MonoBehaviour
         public float m_level;
         public float m_accumulator;
         public Skill(SkillDef info) { m_info = info; }
+        public float GetNextLevelRequirement() { return Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f; }
+        public float GetLevelPercentage() { return m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement()); }
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
@@ -41,8 +43,7 @@ public class Skills : MonoBehaviour
         Skill skill = GetSkill(skillType);
         if (skill == null || skill.m_level >= 100f) return;
         skill.m_accumulator += skill.m_info.m_increseStep * factor;
-        float next = Mathf.Pow(Mathf.Floor(skill.m_level + 1f), 1.5f) * 0.5f + 0.5f;
-        if (skill.m_accumulator < next) return;
+        if (skill.m_accumulator < skill.GetNextLevelRequirement()) return;
         skill.m_level = Mathf.Min(skill.m_level + 1f, 100f);
         skill.m_accumulator = 0f;
     }
@@ -99,6 +100,14 @@ public class Character : MonoBehaviour
     public Skills m_skills;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damageModifiers;
+    public static readonly List<Character> s_characters = new List<Character>();
+    public static List<Character> GetAllCharacters() { return s_characters; }
+    public readonly List<string> m_messages = new List<string>();
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { m_messages.Add(msg); }
+    public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
+    public virtual bool IsSwimming() { return false; }
+    public bool HaveStamina(float amount = 0f) { return m_stamina > amount; }
+    public float m_stamina = 100f;
     public SEMan GetSEMan() { return m_seman; }
     public Skills GetSkills() { return m_skills; }
     public virtual bool IsPlayer() { return false; }
@@ -113,6 +122,14 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
+    public Inventory m_inventory = new Inventory();
+    public ItemDrop.ItemData m_rightItem;
+    public bool m_blocking, m_attacking, m_drawingBow;
+    public Inventory GetInventory() { return m_inventory; }
+    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
+    public bool IsBlocking() { return m_blocking; }
+    public bool InAttack() { return m_attacking; }
+    public bool IsDrawingBow() { return m_drawingBow; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true) { return go != null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -129,6 +146,30 @@ public class Player : Humanoid
     public StatusEffect m_guardianSE;
     public float m_guardianPowerCooldown;
     public float m_maxCarryWeight = 300f;
+    public float m_baseHP = 25f, m_baseStamina = 50f, m_staminaRegen = 6f, m_staminaRegenDelay = 1f;
+    public float m_eiterRegen = 5f, m_eitrRegenDelay = 3f, m_runStaminaDrain = 10f, m_jumpStaminaUsage = 10f;
+    public float m_dodgeStaminaUsage = 15f, m_swimStaminaDrainMinSkill = 5f, m_swimStaminaDrainMaxSkill = 2f;
+    public float m_sneakStaminaDrain = 5f, m_blockStaminaDrain = 10f, m_perfectBlockStaminaDrain = 5f;
+    public float m_eitr;
+    public long m_playerID = 1L;
+    public bool m_teleporting, m_inCutscene, m_swimming;
+    public HitData.DamageTypes m_percentigeDamageModifiers;
+    public HashSet<string> m_trophies = new HashSet<string>();
+    public Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
+    public long GetPlayerID() { return m_playerID; }
+    public List<string> GetUniqueKeys() { return m_uniques.ToList(); }
+    public bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
+    public string GetGuardianPowerName() { return m_guardianPower; }
+    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown) { se = m_guardianSE; cooldown = m_guardianPowerCooldown; }
+    public List<string> GetTrophies() { return m_trophies.ToList(); }
+    public List<KeyValuePair<string, string>> GetKnownTexts() { return m_knownTexts.ToList(); }
+    public List<Food> GetFoods() { return m_foods; }
+    public void AddEitr(float v) { m_eitr += v; }
+    public bool IsTeleporting() { return m_teleporting; }
+    public bool InCutscene() { return m_inCutscene; }
+    public override bool IsSwimming() { return m_swimming; }
+    public float GetSkillFactor(Skills.SkillType skill) { return m_skills == null ? 0f : m_skills.GetSkillFactor(skill); }
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) { m_skills?.RaiseSkill(skill, value); }
 
     public class Food
     {
@@ -203,6 +244,17 @@ public class StatusEffect : ScriptableObject
     public float m_time;
     public float m_cooldown;
     public Character m_character;
+    public string m_startMessage = "";
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public int m_startEffectsTriggered;
+    public void TriggerStartEffects() { m_startEffectsTriggered++; }
+    public virtual bool CanAdd(Character character) { return true; }
+    public static string GetTimeString(float time, bool sufix = false, bool alwaysShowMinutes = false)
+    {
+        if (time <= 0f) return "";
+        int seconds = Mathf.CeilToInt(time);
+        return seconds >= 60 || alwaysShowMinutes ? (seconds / 60) + "m " + (seconds % 60) + "s" : seconds + "s";
+    }
     public int NameHash() { return name.GetStableHashCode(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Setup(Character character) { m_character = character; }
@@ -222,6 +274,9 @@ public class SE_Stats : StatusEffect
     public float m_healthRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
+    public float m_runStaminaDrainModifier, m_jumpStaminaUseModifier, m_swimStaminaUseModifier, m_sneakStaminaUseModifier;
+    public float m_blockStaminaUseModifier, m_blockStaminaUseFlatValue, m_staggerModifier, m_speedModifier;
+    public HitData.DamageTypes m_percentigeDamageModifiers;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetTooltipString() { return m_name; }
@@ -236,6 +291,12 @@ public class SEMan
     public Character m_character;
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public SEMan(Character character) { m_character = character; }
+    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
+    public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime, int itemLevel, float skillLevel, int variant)
+    {
+        return statusEffect.CanAdd(m_character) ? Internal_AddStatusEffect(statusEffect.NameHash(), resetTime, statusEffect) : null;
+    }
     public StatusEffect GetStatusEffect(int nameHash) { return m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash); }
     public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false) { return Internal_AddStatusEffect(statusEffect.NameHash(), resetTime, statusEffect); }
@@ -300,12 +361,35 @@ public class HitData
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_nonPlayer;
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
+            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+        }
         public float GetTotalDamage() { return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
     }
 
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            foreach (DamageModPair pair in modifiers)
+                switch (pair.m_type)
+                {
+                    case DamageType.Blunt: m_blunt = pair.m_modifier; break;
+                    case DamageType.Slash: m_slash = pair.m_modifier; break;
+                    case DamageType.Pierce: m_pierce = pair.m_modifier; break;
+                    case DamageType.Chop: m_chop = pair.m_modifier; break;
+                    case DamageType.Pickaxe: m_pickaxe = pair.m_modifier; break;
+                    case DamageType.Fire: m_fire = pair.m_modifier; break;
+                    case DamageType.Frost: m_frost = pair.m_modifier; break;
+                    case DamageType.Lightning: m_lightning = pair.m_modifier; break;
+                    case DamageType.Poison: m_poison = pair.m_modifier; break;
+                    case DamageType.Spirit: m_spirit = pair.m_modifier; break;
+                }
+        }
     }
 
     public DamageTypes m_damage;
@@ -317,6 +401,7 @@ public class HitData
     public Vector3 m_dir;
     public ZDOID m_attacker;
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
+    public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false) { return (alwaysAllowTierZero && minToolTier == 0) || m_toolTier >= minToolTier; }
     public Character GetAttacker() { return ZNetScene.instance?.FindInstance(m_attacker)?.GetComponent<Character>(); }
 }
 
@@ -345,6 +430,7 @@ public class ItemDrop : MonoBehaviour
             public float m_foodRegen;
             public Skills.SkillType m_skillType;
             public StatusEffect m_equipStatusEffect;
+            public HitData.DamageTypes m_damages;
         }
 
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torso, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
@@ -359,8 +445,9 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { }
+    public void Awake() { s_instances.Add(this); }
 }
 
 public class Fish : MonoBehaviour
@@ -379,6 +466,11 @@ public class Fish : MonoBehaviour
         public ItemDrop m_bait;
         public float m_chance;
     }
+    public bool m_escaping;
+    public FishingFloat m_hookedTo;
+    public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
+    public bool IsEscaping() { return m_escaping; }
+    public void OnHooked(FishingFloat ff) { m_hookedTo = ff; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(Humanoid character) { return character != null && character.Pickup(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -392,6 +484,16 @@ public class FishingFloat : MonoBehaviour
     public ZNetView m_nview;
     public Fish m_nibbler;
     public ItemDrop.ItemData m_bait;
+    public Character m_owner;
+    public Fish m_catch;
+    public Transform m_rodTop;
+    public static readonly List<FishingFloat> m_allInstances = new List<FishingFloat>();
+    public static List<FishingFloat> GetAllInstances() { return m_allInstances; }
+    public static FishingFloat FindFloat(Fish fish) { return m_allInstances.FirstOrDefault(f => f.m_catch == fish); }
+    public Character GetOwner() { return m_owner; }
+    public Fish GetCatch() { return m_catch; }
+    public void SetCatch(Fish fish) { m_catch = fish; }
+    public Transform GetRodTop(Character owner) { return m_rodTop; }
     public float m_nibbleTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate() { }
@@ -408,6 +510,7 @@ public class Ship : MonoBehaviour
     public ZNetView m_nview;
     public float m_speed;
     public Vector3 m_sailForce;
+    public ShipControlls m_shipControlls;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -415,18 +518,31 @@ public class Ship : MonoBehaviour
     public float GetSpeed() { return m_speed; }
 }
 
+public class ShipControlls : MonoBehaviour
+{
+    public long m_user;
+    public long GetUser() { return m_user; }
+}
+
 public class Pickable : MonoBehaviour
 {
     public ZNetView m_nview;
-    public bool m_picked;
+    public bool m_picked, m_pickedLocal;
+    public Skills.SkillType m_pickRaiseSkill;
+    public bool CanBePicked() { return !m_picked; }
     public GameObject m_itemPrefab;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool repeat, bool alt) { if (m_picked) return false; m_picked = true; return true; }
+    public bool Interact(Humanoid character, bool repeat, bool alt) { if (m_picked) return false; m_picked = m_pickedLocal = true; return true; }
 }
 
 public class MineRock : MonoBehaviour
 {
     public ZNetView m_nview;
+    public int m_minToolTier;
+    public float m_health = 100f;
+    public Collider[] m_hitAreas = new Collider[0];
+    public float GetHealth() { return m_health; }
+    public Collider GetHitArea(int index) { return index >= 0 && index < m_hitAreas.Length ? m_hitAreas[index] : null; }
     public DropTable m_dropItems = new DropTable();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex) { m_dropItems.GetDropList(); }
@@ -434,7 +550,16 @@ public class MineRock : MonoBehaviour
 
 public class MineRock5 : MonoBehaviour
 {
+    public class HitArea { public float m_health = 100f; }
     public ZNetView m_nview;
+    public int m_minToolTier;
+    public List<HitArea> m_hitAreas = new List<HitArea>();
+    public HitArea GetHitArea(int index) { return index >= 0 && index < m_hitAreas.Count ? m_hitAreas[index] : null; }
+    public void LoadHealth()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        for (int i = 0; i < m_hitAreas.Count; i++) m_hitAreas[i].m_health = m_nview.GetZDO().GetFloat("Health" + i, m_hitAreas[i].m_health);
+    }
     public DropTable m_dropItems = new DropTable();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit, int hitAreaIndex) { m_dropItems.GetDropList(); }
@@ -443,6 +568,8 @@ public class MineRock5 : MonoBehaviour
 public class TreeBase : MonoBehaviour
 {
     public ZNetView m_nview;
+    public int m_minToolTier;
+    public float m_health = 100f;
     public DropTable m_dropWhenDestroyed = new DropTable();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit) { SpawnLog(hit.m_dir); }
@@ -454,12 +581,17 @@ public class Tameable : MonoBehaviour
 {
     public Character m_character;
     public bool m_commandable;
+    public bool m_tamed;
+    public bool IsTamed() { return m_tamed; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt) { return !hold; }
 }
 
 public class RuneStone : MonoBehaviour
 {
+    public class RandomRuneText { public string m_label = ""; public string m_text = ""; }
+    public List<RandomRuneText> m_randomTexts = new List<RandomRuneText>();
+    public RandomRuneText GetRandomText() { return m_randomTexts.Count == 0 ? null : m_randomTexts[UnityEngine.Random.Range(0, m_randomTexts.Count)]; }
     public string m_name = "";
     public string m_text = "";
     public string m_label = "";
@@ -471,6 +603,7 @@ public class ItemStand : MonoBehaviour
 {
     public ZNetView m_nview;
     public StatusEffect m_guardianPower;
+    public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedPowerActivation()
     {
@@ -491,6 +624,9 @@ public class CookingStation : MonoBehaviour
 
 public class StoreGui : MonoBehaviour
 {
+    public static StoreGui instance;
+    public bool m_visible;
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BuySelectedItem() { }
 }
@@ -499,6 +635,8 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public RectTransform m_statusEffectListRoot;
+    public List<RectTransform> m_statusEffects = new List<RectTransform>();
+    public RectTransform m_foodBarRoot;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -513,7 +651,15 @@ public class ZNet : MonoBehaviour
     public bool m_isServer = true;
     public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return false; }
-    public long GetUID() { return 1L; }
+    public static long s_uid = 1L;
+    public long m_worldUID = 1L;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public ZNetPeer m_serverPeer;
+    public static long GetUID() { return s_uid; }
+    public long GetWorldUID() { return m_worldUID; }
+    public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
+    public ZNetPeer GetServerPeer() { return m_serverPeer; }
+    public SyncedSimulationDistance GetSyncedSimulationDistance() { return new SyncedSimulationDistance { NearSimulationDistance = 4, FarSimulationDistance = 8 }; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -523,6 +669,15 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopAll() { }
 }
+
+public class ZNetPeer
+{
+    public long m_uid;
+    public Vector3 m_refPos;
+    public Vector3 GetRefPos() { return m_refPos; }
+}
+
+public struct SyncedSimulationDistance { public int NearSimulationDistance, FarSimulationDistance; }
 
 public class ZNetScene : MonoBehaviour
 {
@@ -588,6 +743,8 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public HashSet<string> m_globalKeys = new HashSet<string>();
+    public GameObject m_zoneCtrlPrefab;
+    public List<string> GetGlobalKeys() { return m_globalKeys.ToList(); }
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_SetGlobalKey(long sender, string name) { m_globalKeys.Add(name); }
@@ -611,10 +768,21 @@ public class ZDO
 {
     public ZDOID m_uid;
     public long m_owner = 1L;
+    public ushort OwnerRevision;
+    public int m_prefab;
+    public Vector3 m_position;
     public Dictionary<string, object> m_values = new Dictionary<string, object>();
-    public bool IsOwner() { return m_owner == (ZNet.instance != null ? ZNet.instance.GetUID() : 1L); }
+    public long GetOwner() { return m_owner; }
+    public int GetPrefab() { return m_prefab; }
+    public Vector3 GetPosition() { return m_position; }
+    public float GetFloat(string name, float defaultValue = 0f) { return m_values.TryGetValue(name, out var v) ? (float)v : defaultValue; }
+    public float GetFloat(int hash, float defaultValue = 0f) { return GetFloat(hash.ToString(), defaultValue); }
+    public bool GetBool(string name, bool defaultValue = false) { return m_values.TryGetValue(name, out var v) ? (bool)v : defaultValue; }
+    public void Set(string name, bool value) { m_values[name] = value; }
+    public void Set(string name, float value) { m_values[name] = value; }
+    public bool IsOwner() { return m_owner == (ZNet.GetUID()); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetOwnerInternal(long uid) { m_owner = uid; }
+    public void SetOwnerInternal(long uid) { if (m_owner != uid) OwnerRevision++; m_owner = uid; }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -630,9 +798,16 @@ public struct ZDOID : IEquatable<ZDOID>
     public static readonly ZDOID None = new ZDOID(0L, 0u);
 }
 
+public static class ZDOVars
+{
+    public static readonly int s_health = "health".GetStableHashCode();
+}
+
 public class ZDOMan
 {
     public static ZDOMan instance;
+    public Action<ZDO> m_onZDODestroyed;
+    public void DestroyZDO(ZDO zdo) { m_onZDODestroyed?.Invoke(zdo); }
 }
 
 /// A package of values read back in the order they were written.
@@ -661,14 +836,53 @@ public class ZPackage
 
 public class ZRpc { public long m_peerID; }
 
+/// Routed calls between peers; here every peer is this process, so a call is handled where it is made.
 public class ZRoutedRpc
 {
+    public const long Everybody = 0L;
     public static ZRoutedRpc instance;
+    public long m_id = 1L;
+    public long m_serverPeerID = 1L;
+    long m_rpcMsgID;
+    public Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+
+    public long GetServerPeerID() { return m_serverPeerID; }
+
+    public void Register<T>(string name, Action<long, T> f) { m_functions.Add(name.GetStableHashCode(), (s, p) => f(s, (T)Arg<T>(p))); }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
+    {
+        m_functions.Add(name.GetStableHashCode(), (s, p) => f(s, (T)Arg<T>(p), (U)Arg<U>(p), (V)Arg<V>(p)));
+    }
+    static object Arg<T>(ZPackage p) { return typeof(T) == typeof(ZPackage) ? p.ReadPackage() : p.m_items[p.m_read++]; }
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(++m_rpcMsgID);
+        pkg.Write(m_id);
+        pkg.Write(targetPeerID);
+        pkg.Write(ZDOID.None);
+        pkg.Write(methodName.GetStableHashCode());
+        var args = new ZPackage();
+        foreach (var p in parameters) if (p is ZPackage inner) args.Write(inner); else args.Write(p);
+        pkg.Write(args);
+        if (targetPeerID == m_id || targetPeerID == Everybody) RPC_RoutedRPC(new ZRpc { m_peerID = m_id }, pkg);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg) { }
+    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        pkg.ReadLong();
+        long sender = pkg.ReadLong();
+        pkg.ReadLong();
+        pkg.ReadZDOID();
+        int method = pkg.ReadInt();
+        var args = pkg.ReadPackage();
+        if (m_functions.TryGetValue(method, out var f)) f(sender, args);
+    }
 }
 
-public enum PlayerStatType { Deaths, CraftsOrUpgrades, Builds, Jumps, Cheats, EnemyHits, EnemyKills, PlayerHits, PlayerKills, HitsTakenEnemies, ItemsPickedUp, Crafts, Upgrades, PortalsUsed, DistanceTraveled, DistanceWalk, DistanceRun, DistanceSail, DistanceAir, TimeInBase, TimeOutOfBase, Sleep, ItemStandUses, ArmorStandUses, WorldLoads, TreeChops, Tree, LogChops, Logs, MineHits, Mines, CreatureTamed, FoodEaten, Count }
+public enum PlayerStatType { TreeTier0, MineTier0, FishingFail, Deaths, CraftsOrUpgrades, Builds, Jumps, Cheats, EnemyHits, EnemyKills, PlayerHits, PlayerKills, HitsTakenEnemies, ItemsPickedUp, Crafts, Upgrades, PortalsUsed, DistanceTraveled, DistanceWalk, DistanceRun, DistanceSail, DistanceAir, TimeInBase, TimeOutOfBase, Sleep, ItemStandUses, ArmorStandUses, WorldLoads, TreeChops, Tree, LogChops, Logs, MineHits, Mines, CreatureTamed, FoodEaten, Count }
 
 public class PlayerProfile
 {
@@ -685,6 +899,7 @@ public class PlayerProfile
 
 public class Localization
 {
+    public static Action OnLanguageChange;
     static Localization _instance;
     public static Localization instance { get { return _instance ??= new Localization(); } }
     public Dictionary<string, string> m_translations = new Dictionary<string, string>();
@@ -707,5 +922,114 @@ public static class StringExtensionMethods
             }
             return a + b * 1566083941;
         }
+    }
+}
+
+public class Inventory
+{
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    public class Drop { public GameObject m_prefab; public float m_chance = 1f; }
+    public List<Drop> m_drops = new List<Drop>();
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData { public GameObject m_prefab; public bool m_enabled = true; public Heightmap.Biome m_biome; }
+    public class SpawnSystemList : MonoBehaviour { public List<SpawnData> m_spawners = new List<SpawnData>(); }
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static float m_foodRate = 1f;
+    public GameObject m_playerPrefab;
+    public PlayerProfile m_profile = new PlayerProfile();
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool showMessage = true) { m_profile.IncrementStat(stat, amount); }
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center }
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public bool m_visible;
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
+    public void Show(Container container, int activeGroup = 1) { m_visible = true; }
+    public void Hide() { m_visible = false; }
+}
+
+public class Container : MonoBehaviour { }
+
+public class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+    public bool m_open;
+    public Vector3 m_shownPoint;
+    public static bool IsOpen() { return instance != null && instance.m_open; }
+    public void ShowPointOnMap(Vector3 point) { m_open = true; m_shownPoint = point; }
+}
+
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    public bool m_visible;
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
+}
+
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+    public bool m_visible;
+    public bool IsVisible() { return m_visible; }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public bool m_freeFly;
+    public static bool InFreeFly() { return instance != null && instance.m_freeFly; }
+}
+
+public class PlayerCustomizaton : MonoBehaviour
+{
+    public static bool IsBarberGuiVisible() { return false; }
+}
+
+public class Tutorial : MonoBehaviour
+{
+    public class TutorialText { public string m_label = ""; public string m_name = ""; public string m_text = ""; }
+    public static Tutorial instance;
+    public List<TutorialText> m_texts = new List<TutorialText>();
+}
+
+public class ZSFX : MonoBehaviour
+{
+    public AudioClip[] m_audioClips = new AudioClip[0];
+    public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
+}
+
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public UnityEngine.Audio.AudioMixer m_masterMixer;
+}
+
+public static class Utils
+{
+    /// A prefab's name without the "(Clone)" an instance carries.
+    public static string GetPrefabName(GameObject gameObject)
+    {
+        string name = gameObject.name;
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return clone >= 0 ? name.Substring(0, clone) : name;
     }
 }

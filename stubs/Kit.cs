@@ -49,6 +49,7 @@ namespace CyriBex.UI
         public TextMeshProUGUI Label, MetaText, Sub;
         public RectTransform Lead, Slot;
         public bool Selected, Hairline;
+        public Action OnClick;
         public string Meta { get { return MetaText.text; } set { MetaText.text = value ?? ""; } }
         public void SetSub(string text) { Sub.text = text ?? ""; Sub.gameObject.SetActive(!string.IsNullOrEmpty(text)); }
     }
@@ -137,7 +138,8 @@ namespace CyriBex.UI
     public class KitSlot : Selectable
     {
         public Image IconImage;
-        public bool Chosen;
+        public bool Chosen, Dimmed;
+        public Action OnClick;
         public Action<bool> OnHover;
         public string EmptyGlyph, EmptyLabel;
         public Sprite Icon { get { return IconImage.sprite; } set { IconImage.sprite = value; } }
@@ -149,6 +151,11 @@ namespace CyriBex.UI
         public TextMeshProUGUI Label;
         public bool Compact, Fit;
         public string Glyph;
+    }
+
+    public class KitGrid : MonoBehaviour
+    {
+        public KitSlot AddSlot() { return Kit.Slot(transform, SlotSize.Normal); }
     }
 
     public class KitWrap : MonoBehaviour
@@ -313,11 +320,11 @@ namespace CyriBex.UI
             return stat;
         }
 
-        public static RectTransform Grid(Transform parent, int columns)
+        public static KitGrid Grid(Transform parent, int columns)
         {
             var go = Box(parent, "Grid");
             go.AddComponent<GridLayoutGroup>().constraintCount = columns;
-            return (RectTransform)go.transform;
+            return go.AddComponent<KitGrid>();
         }
 
         public static KitWrap Wrap(Transform parent) { return Box(parent, "Wrap").AddComponent<KitWrap>(); }

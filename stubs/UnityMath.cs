@@ -144,10 +144,13 @@ namespace UnityEngine
 
     public class Collider : Component { }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
     public static class Physics
     {
         /// Stand-in ground: when set, it answers whether a line from start to end hits something.
         public static Func<Vector3, Vector3, bool> Blocks;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction query) { return Linecast(start, end, layerMask); }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
         {
             return Blocks != null && Blocks(start, end);
