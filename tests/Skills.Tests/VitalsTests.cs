@@ -18,4 +18,33 @@ public class VitalsTests
         Frames.Run();
         Assert.Equal(baseline, player.m_staminaRegen, 3);
     }
+
+    static ItemDrop.ItemData Food(string name)
+    {
+        var item = new ItemDrop.ItemData();
+        item.m_shared.m_name = name;
+        item.m_shared.m_food = 10f;
+        item.m_shared.m_foodBurnTime = 1000f;
+        return item;
+    }
+
+    [Fact]
+    public void FoodSlotsFourLetAFourthFoodBeEatenAndThreeDoNot()
+    {
+        var slots = Start.Get<float>("food_slots");
+        Player player = Start.LocalPlayer();
+        try
+        {
+            slots.Value = 4f;
+            Frames.Run();
+            for (int i = 0; i < 4; i++) Assert.True(player.EatFood(Food("food" + i)));
+            Assert.Equal(4, player.GetFoods().Count);
+            slots.Value = 3f;
+            Frames.Run();
+            player.m_foods.Clear();
+            for (int i = 0; i < 3; i++) Assert.True(player.EatFood(Food("food" + i)));
+            Assert.False(player.CanEat(Food("food3"), false));
+        }
+        finally { slots.Value = 3f; Frames.Run(); }
+    }
 }
