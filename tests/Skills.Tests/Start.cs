@@ -9,7 +9,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Skills.Tests;
+namespace CyriBex.Skills.Tests;
 
 public static class Start
 {

@@ -2,7 +2,7 @@ using System.IO;
 using CyriBex.Core;
 using Xunit;
 
-namespace Skills.Tests;
+namespace CyriBex.Skills.Tests;
 
 public class StartTests
 {

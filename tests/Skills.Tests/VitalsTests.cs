@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-namespace Skills.Tests;
+namespace CyriBex.Skills.Tests;
 
 public class VitalsTests
 {

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using CyriBex.Core;
+using CyriBex.Skills;
+using UnityEngine;
+using Xunit;
+
+namespace CyriBex.Skills.Tests;
+
+public class SkillTests
+{
+    static global::Skills.Skill Swords(Player player)
+    {
+        player.m_skills = player.gameObject.AddComponent<global::Skills>();
+        player.m_skills.m_skills.Add(new global::Skills.SkillDef { m_skill = global::Skills.SkillType.Swords });
+        return player.m_skills.GetSkill(global::Skills.SkillType.Swords);
+    }
+
+    [Fact]
+    public void ALocalRaiseShowsItsGainRow()
+    {
+        Player player = Start.LocalPlayer();
+        Swords(player);
+        HudPickup.Shown.Clear();
+        player.RaiseSkill(global::Skills.SkillType.Swords, 1f);
+        Assert.Contains("skill:Swords", HudPickup.Shown.Keys);
+    }
+
+    [Fact]
+    public void CatchUpSpeedsASkillBelowItsBestAndKeepsTheBestInCustomData()
+    {
+        Player player = Start.LocalPlayer();
+        var skill = Swords(player);
+        player.m_customData[CatchUpRules.Key] = CatchUpRules.Format(new Dictionary<string, int> { { "Swords", 5 } });
+        player.SetLocalPlayer();
+        skill.m_level = 2f;
+        player.RaiseSkill(global::Skills.SkillType.Swords, 0.1f);
+        Assert.Equal(0.1f * CatchUpRules.Rate, skill.m_accumulator, 4);
+        skill.m_level = 7f;
+        player.RaiseSkill(global::Skills.SkillType.Swords, 0.1f);
+        Assert.Equal(CatchUpRules.Format(new Dictionary<string, int> { { "Swords", 7 } }), player.m_customData[CatchUpRules.Key]);
+    }
+}
