@@ -131,7 +131,13 @@ public class Humanoid : Character
     public bool InAttack() { return m_attacking; }
     public bool IsDrawingBow() { return m_drawingBow; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true) { return go != null; }
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        ItemDrop drop = go == null ? null : go.GetComponent<ItemDrop>();
+        if (drop == null) return false;
+        m_inventory.m_inventory.Add(drop.m_itemData);
+        return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker) { return hit != null && hit.m_blockable; }
 }
