@@ -1,0 +1,24 @@
+using CyriBex.Core;
+using Xunit;
+
+namespace CyriBex.Skills.Tests;
+
+public class AchievementTests
+{
+    [Fact]
+    public void APinnedGoalIsOnTheDockUntilTheGameCountsItDone()
+    {
+        Player player = Start.LocalPlayer();
+        var profile = new PlayerProfile();
+        AchievementTracker.Track("deer_slayer", true);
+        AchievementTracker.Track("first_blood", true);
+        Assert.Contains("skills.ach.first_blood", HudDock.Tracked.Keys);
+
+        profile.IncrementStatEnemy("Deer", 1f);
+        Assert.Equal(1f, AchievementRules.GetProgress(player.m_customData, "deer_slayer"));
+        Assert.DoesNotContain("skills.ach.first_blood", HudDock.Tracked.Keys);
+        Assert.False(AchievementRules.IsPinned(player.m_customData, "first_blood"));
+        Assert.Contains("skills.ach.deer_slayer", HudDock.Tracked.Keys);
+        Assert.Contains(HudDock.Lines(), line => line.Contains("First Blood"));
+    }
+}
