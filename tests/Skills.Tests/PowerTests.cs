@@ -1,3 +1,5 @@
+using CyriBex.Core;
+using CyriBex.UI;
 using UnityEngine;
 using Xunit;
 
@@ -49,5 +51,26 @@ public class PowerTests
 
         PassivePowers.Attune(player, "GP_Eikthyr", false);
         Assert.Null(player.GetSEMan().GetStatusEffect("GP_Eikthyr".GetStableHashCode()));
+    }
+
+    [Fact]
+    public void AdminButtonsGrantAllAndResetAfterConfirmation()
+    {
+        World();
+        Player player = Start.LocalPlayer();
+        player.m_seman = new SEMan(player);
+        string fight = PassivePowerRules.FightKey("defeated_eikthyr");
+        SettingsPage page = Settings.Pages["skills"];
+
+        Assert.True(page.Press("grant_all_powers"));
+        Assert.True(player.HaveUniqueKey(fight));
+
+        Assert.True(page.Press("reset_progression"));
+        Assert.True(player.HaveUniqueKey(fight));
+        KitConfirm.Open.Answer(true);
+        Assert.False(player.HaveUniqueKey(fight));
+
+        Object.DestroyImmediate(player.gameObject);
+        Assert.False(page.Press("grant_all_powers"));
     }
 }
