@@ -748,6 +748,7 @@ public class DreamTexts : MonoBehaviour
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
+    public void Awake() { instance = this; }
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public GameObject m_zoneCtrlPrefab;
     public List<string> GetGlobalKeys() { return m_globalKeys.ToList(); }

@@ -7,26 +7,30 @@ namespace CyriBex.Skills.Tests;
 
 public class PowerTests
 {
-    /// One boss whose trophy a stand takes for the power GP_Eikthyr, and that power in ObjectDB.
+    /// Two bosses whose trophies stands take for GP_Eikthyr and GP_TheElder, and those powers in ObjectDB.
     internal static void World()
     {
         if (ZNetScene.instance != null) return;
         var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
-        var trophy = new GameObject("TrophyEikthyr").AddComponent<ItemDrop>();
-        var boss = new GameObject("Eikthyr");
-        var character = boss.AddComponent<Character>();
-        character.m_boss = true;
-        character.m_defeatSetGlobalKey = "defeated_eikthyr";
-        boss.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy.gameObject });
-        var power = ScriptableObject.CreateInstance<SE_Stats>();
-        power.name = "GP_Eikthyr";
-        power.m_ttl = 300f;
-        var stand = new GameObject("BossStone_Eikthyr").AddComponent<ItemStand>();
-        stand.m_guardianPower = power;
-        stand.m_supportedItems.Add(trophy);
-        scene.m_prefabs.AddRange(new[] { trophy.gameObject, boss, stand.gameObject });
         var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        db.m_StatusEffects.Add(power);
+        new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+        foreach (var (name, key) in new[] { ("Eikthyr", "defeated_eikthyr"), ("TheElder", "defeated_gdking") })
+        {
+            var trophy = new GameObject("Trophy" + name).AddComponent<ItemDrop>();
+            var boss = new GameObject(name);
+            var character = boss.AddComponent<Character>();
+            character.m_boss = true;
+            character.m_defeatSetGlobalKey = key;
+            boss.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy.gameObject });
+            var power = ScriptableObject.CreateInstance<SE_Stats>();
+            power.name = "GP_" + name;
+            power.m_ttl = 300f;
+            var stand = new GameObject("BossStone_" + name).AddComponent<ItemStand>();
+            stand.m_guardianPower = power;
+            stand.m_supportedItems.Add(trophy);
+            scene.m_prefabs.AddRange(new[] { trophy.gameObject, boss, stand.gameObject });
+            db.m_StatusEffects.Add(power);
+        }
         BossDiscovery.Reset();
     }
 
@@ -72,5 +76,21 @@ public class PowerTests
 
         Object.DestroyImmediate(player.gameObject);
         Assert.False(page.Press("grant_all_powers"));
+    }
+
+    [Fact]
+    public void EachBossBeyondTheFirstScalesTheClonedPowerNeverTheAsset()
+    {
+        World();
+        StatusEffect asset = ObjectDB.instance.GetStatusEffect("GP_Eikthyr".GetStableHashCode());
+        ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
+        Assert.Equal(300f, asset.Clone().m_ttl);
+        ZoneSystem.instance.m_globalKeys.Add("defeated_gdking");
+        try
+        {
+            Assert.Equal(330f, asset.Clone().m_ttl, 3);
+            Assert.Equal(300f, asset.m_ttl);
+        }
+        finally { ZoneSystem.instance.m_globalKeys.Clear(); }
     }
 }
