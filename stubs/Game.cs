@@ -602,7 +602,12 @@ public class RuneStone : MonoBehaviour
     public string m_text = "";
     public string m_label = "";
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) { return !hold; }
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (character is Player player) player.m_knownTexts[m_label] = m_text;
+        return true;
+    }
 }
 
 public class ItemStand : MonoBehaviour
