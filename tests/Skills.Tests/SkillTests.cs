@@ -39,4 +39,25 @@ public class SkillTests
         player.RaiseSkill(global::Skills.SkillType.Swords, 0.1f);
         Assert.Equal(CatchUpRules.Format(new Dictionary<string, int> { { "Swords", 7 } }), player.m_customData[CatchUpRules.Key]);
     }
+
+    [Fact]
+    public void PickingTrainsForagingWhichSurvivesSaveAndLoad()
+    {
+        Player player = Start.LocalPlayer();
+        Swords(player);
+        var foraging = (global::Skills.SkillType)SkillPerkRules.Foraging;
+        var bush = new GameObject("Pickable_Mushroom").AddComponent<Pickable>();
+        bush.m_nview = bush.gameObject.AddComponent<ZNetView>();
+        bush.Interact(player, false, false);
+        bush.Interact(player, false, false);
+        var skill = player.m_skills.GetSkill(foraging);
+        float level = skill.m_level, accumulator = skill.m_accumulator;
+        Assert.True(level + accumulator > 0f);
+
+        player.Save(new ZPackage());
+        player.m_skills.m_skillData.Clear();
+        player.Load(new ZPackage());
+        Assert.Equal(level, player.m_skills.GetSkill(foraging).m_level);
+        Assert.Equal(accumulator, player.m_skills.GetSkill(foraging).m_accumulator);
+    }
 }
