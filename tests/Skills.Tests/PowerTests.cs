@@ -25,6 +25,7 @@ public class PowerTests
             var power = ScriptableObject.CreateInstance<SE_Stats>();
             power.name = "GP_" + name;
             power.m_ttl = 300f;
+            power.m_icon = new Sprite();
             var stand = new GameObject("BossStone_" + name).AddComponent<ItemStand>();
             stand.m_guardianPower = power;
             stand.m_supportedItems.Add(trophy);
@@ -92,5 +93,16 @@ public class PowerTests
             Assert.Equal(300f, asset.m_ttl);
         }
         finally { ZoneSystem.instance.m_globalKeys.Clear(); }
+    }
+
+    [Fact]
+    public void ThePowerHudShowsAPassiveRowUntilThePlayerDies()
+    {
+        Player player = Fighter();
+        HudEffectRows.Rows.Clear();
+        player.UpdateGuardianPower(1f);
+        Assert.Single(HudEffectRows.Rows);
+        player.OnDeath();
+        Assert.Empty(HudEffectRows.Rows);
     }
 }
