@@ -35,4 +35,31 @@ public class FishingTests
         FishingLoopRules.Read(player.m_customData[key], out count, out _);
         Assert.Equal(1, count);
     }
+
+    [Fact]
+    public void ABiteOnTheLocalFloatPlaysTheGameSoundWhileFishBiteIsOn()
+    {
+        PowerTests.World();
+        Player player = Start.LocalPlayer();
+        var clip = new AudioClip();
+        var sound = new GameObject(FishBite.SoundPrefab);
+        sound.AddComponent<ZSFX>().m_audioClips = new[] { null, clip };
+        ZNetScene.instance.m_prefabs.Add(sound);
+        var flo = new GameObject("float").AddComponent<FishingFloat>();
+        flo.m_owner = player;
+        flo.m_nibbler = Fish().GetComponent<Fish>();
+        var bite = Start.Get<bool>("fish_bite");
+        try
+        {
+            Frames.Run();
+            flo.RPC_Nibble(0L, ZDOID.None, true);
+            var played = GameObject.Find("CyriBex.FishBite").GetComponent<AudioSource>().Played;
+            Assert.Equal(new[] { clip }, played);
+            bite.Value = false;
+            Frames.Run();
+            flo.RPC_Nibble(0L, ZDOID.None, true);
+            Assert.Single(played);
+        }
+        finally { bite.Value = true; }
+    }
 }
