@@ -62,4 +62,26 @@ public class FishingTests
         }
         finally { bite.Value = true; }
     }
+
+    [Fact]
+    public void ReelingAnEscapingFishRaisesTensionUntilTheFishIsLost()
+    {
+        Player player = Start.LocalPlayer();
+        player.m_blocking = true;
+        Game.instance ??= new GameObject("Game").AddComponent<Game>();
+        var flo = new GameObject("float").AddComponent<FishingFloat>();
+        flo.m_nview = flo.gameObject.AddComponent<ZNetView>();
+        flo.m_owner = player;
+        var fish = Fish().GetComponent<Fish>();
+        fish.m_escaping = true;
+        flo.SetCatch(fish);
+        fish.OnHooked(flo);
+
+        for (int i = 0; i < 40; i++) Frames.Run(0.1f);
+        Assert.Same(fish, flo.GetCatch());
+        for (int i = 0; i < 20; i++) Frames.Run(0.1f);
+        Assert.Null(flo.GetCatch());
+        Assert.Null(fish.m_hookedTo);
+        Assert.Equal(1f, Game.instance.m_profile.m_stats[PlayerStatType.FishingFail]);
+    }
 }
