@@ -105,4 +105,38 @@ public class PowerTests
         player.OnDeath();
         Assert.Empty(HudEffectRows.Rows);
     }
+
+    [Fact]
+    public void ABossDeathConfirmedByTheGameCreditsTheFightKeyToPlayersInRange()
+    {
+        World();
+        Player player = Start.LocalPlayer();
+        player.m_seman = new SEMan(player);
+        ZRoutedRpc.instance = new ZRoutedRpc();
+        ZDOMan.instance = new ZDOMan();
+        var net = new GameObject("ZNet").AddComponent<ZNet>();
+        try
+        {
+            var boss = new GameObject("Eikthyr(Clone)");
+            var view = boss.AddComponent<ZNetView>();
+            view.m_zdo.m_uid = new ZDOID(ZNet.GetUID(), 50u);
+            view.m_zdo.m_prefab = "Eikthyr".GetStableHashCode();
+            var character = boss.AddComponent<Character>();
+            character.m_nview = view;
+            character.m_boss = true;
+            character.m_defeatSetGlobalKey = "defeated_eikthyr";
+            string fight = PassivePowerRules.FightKey("defeated_eikthyr");
+
+            character.OnDeath();
+            ZoneSystem.instance.RPC_SetGlobalKey(0L, "defeated_eikthyr");
+            ZDOMan.instance.DestroyZDO(view.m_zdo);
+            for (int i = 0; i < 15 && !player.HaveUniqueKey(fight); i++) { Frames.Run(1f); net.Update(); }
+            Assert.True(player.HaveUniqueKey(fight));
+        }
+        finally
+        {
+            Object.DestroyImmediate(net.gameObject);
+            ZoneSystem.instance.m_globalKeys.Clear();
+        }
+    }
 }
