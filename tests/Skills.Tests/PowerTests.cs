@@ -139,4 +139,25 @@ public class PowerTests
             ZoneSystem.instance.m_globalKeys.Clear();
         }
     }
+
+    [Fact]
+    public void UnderTheAttuneLimitTheStonePickedLastKeepsItsPassive()
+    {
+        Player player = Fighter();
+        player.AddUniqueKey(PassivePowerRules.FightKey("defeated_gdking"));
+        var limit = Start.Get<float>("attune_limit");
+        try
+        {
+            player.UpdateGuardianPower(1f);
+            Assert.Equal(new[] { "GP_Eikthyr", "GP_TheElder" }, PassivePowers.Active(player));
+            limit.Value = 1f;
+            Assert.Single(PassivePowers.Active(player));
+            foreach (string boss in new[] { "TheElder", "Eikthyr" })
+            {
+                ZNetScene.instance.GetPrefab("BossStone_" + boss).GetComponent<ItemStand>().DelayedPowerActivation();
+                Assert.Equal(new[] { "GP_" + boss }, PassivePowers.Active(player));
+            }
+        }
+        finally { limit.Value = 3f; }
+    }
 }
