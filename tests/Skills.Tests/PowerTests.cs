@@ -160,4 +160,18 @@ public class PowerTests
         }
         finally { limit.Value = 3f; }
     }
+
+    [Fact]
+    public void CastingTheAttunedPowerRunsItTimedThenThePassiveReturns()
+    {
+        Player player = Fighter();
+        player.UpdateGuardianPower(1f);
+        int hash = "GP_Eikthyr".GetStableHashCode();
+        player.m_guardianSE = ObjectDB.instance.GetStatusEffect(hash);
+        Assert.True(player.ActivateGuardianPower());
+        Assert.Equal(300f, player.GetSEMan().GetStatusEffect(hash).m_ttl);
+        player.GetSEMan().Update(301f);
+        player.UpdateGuardianPower(1f);
+        Assert.Equal(0f, player.GetSEMan().GetStatusEffect(hash).m_ttl);
+    }
 }
