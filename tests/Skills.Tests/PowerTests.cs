@@ -174,4 +174,16 @@ public class PowerTests
         player.UpdateGuardianPower(1f);
         Assert.Equal(0f, player.GetSEMan().GetStatusEffect(hash).m_ttl);
     }
+
+    [Fact]
+    public void KillsRaiseMasteryBonusesWithoutTouchingTheAsset()
+    {
+        Player player = Fighter();
+        player.m_customData[PowerMasteryRules.KillPrefix + "GP_Eikthyr"] = "4";
+        player.UpdateGuardianPower(1f);
+        int hash = "GP_Eikthyr".GetStableHashCode();
+        Assert.Equal(4, PassivePowers.Level(player, "GP_Eikthyr"));
+        Assert.Equal(0.03f, PassivePowers.Share(Stat.MovementSpeed, player), 4);
+        Assert.Equal(0f, ((SE_Stats)ObjectDB.instance.GetStatusEffect(hash)).m_speedModifier);
+    }
 }
