@@ -186,4 +186,18 @@ public class PowerTests
         Assert.Equal(0.03f, PassivePowers.Share(Stat.MovementSpeed, player), 4);
         Assert.Equal(0f, ((SE_Stats)ObjectDB.instance.GetStatusEffect(hash)).m_speedModifier);
     }
+
+    [Fact]
+    public void ThePowerTooltipAddsTheMasteryBlockAndRebuildsOnANewKey()
+    {
+        Player player = Fighter();
+        var asset = ObjectDB.instance.GetStatusEffect("GP_Eikthyr".GetStableHashCode());
+        player.m_customData[PowerMasteryRules.KillPrefix + "GP_Eikthyr"] = "1";
+        string first = asset.GetTooltipString();
+        player.m_customData[PowerMasteryRules.KillPrefix + "GP_Eikthyr"] = "4";
+        Assert.Equal(first, asset.GetTooltipString());
+        player.AddUniqueKey("anything");
+        Assert.Contains("Level 4 / 7", asset.GetTooltipString());
+        Assert.Contains("Speed +3%", asset.GetTooltipString());
+    }
 }
