@@ -225,7 +225,13 @@ namespace UnityEngine
         }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public Transform Find(string n) { return Children.FirstOrDefault(c => c.name == n); }
+        /// A name, or a path of names joined by '/'.
+        public Transform Find(string n)
+        {
+            Transform at = this;
+            foreach (string part in n.Split('/')) if ((at = at?.Children.FirstOrDefault(c => c.name == part)) == null) return null;
+            return at;
+        }
         public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t._parent) if (t == other) return true; return false; }
         public System.Collections.IEnumerator GetEnumerator() { return Children.ToList().GetEnumerator(); }
         internal IEnumerable<Transform> Tree() { yield return this; foreach (var c in Children.ToList()) foreach (var d in c.Tree()) yield return d; }

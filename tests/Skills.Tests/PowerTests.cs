@@ -17,6 +17,9 @@ public class PowerTests
         foreach (var (name, key) in new[] { ("Eikthyr", "defeated_eikthyr"), ("TheElder", "defeated_gdking") })
         {
             var trophy = new GameObject("Trophy" + name).AddComponent<ItemDrop>();
+            trophy.m_itemData.m_shared.m_name = "$item_trophy_" + name;
+            trophy.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+            db.m_items.Add(trophy.gameObject);
             var boss = new GameObject(name);
             var character = boss.AddComponent<Character>();
             character.m_boss = true;

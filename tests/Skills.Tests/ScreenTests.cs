@@ -32,4 +32,29 @@ public class ScreenTests
         }
         finally { PanelOwners.Taken.Remove(PanelSurface.Inventory); }
     }
+
+    static string[] Page(string tab)
+    {
+        KitHostStrip window = KitHostStrip.OpenWindow(tab, new[] { tab }, 620);
+        Assert.Equal(tab, window.Current);
+        return window.Body.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
+    }
+
+    [Fact]
+    public void TrophyTextAndPerkPagesListThePlayersRecords()
+    {
+        Player player = PowerTests.Fighter();
+        SkillTests.Swords(player);
+        player.m_trophies.Add("TrophyEikthyr");
+        player.m_knownTexts["stone_meadows"] = "Hail";
+        player.m_customData[TextRules.KindPrefix + "stone_meadows"] = TextKind.Runestone.ToString();
+
+        string[] trophies = Page(SkillsScreen.TrophiesTab);
+        Assert.Contains("1 of 1", trophies);
+        Assert.DoesNotContain(trophies, t => t.Contains("TheElder"));
+        Assert.Contains("Runestones (1)", Page(SkillsScreen.TextsTab));
+        string[] perks = Page(SkillPerksPage.TabId);
+        Assert.Contains("$skill_swords", perks);
+        Assert.Contains("Foraging", perks);
+    }
 }

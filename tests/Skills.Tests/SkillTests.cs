@@ -8,7 +8,7 @@ namespace CyriBex.Skills.Tests;
 
 public class SkillTests
 {
-    static global::Skills.Skill Swords(Player player)
+    internal static global::Skills.Skill Swords(Player player)
     {
         player.m_skills = player.gameObject.AddComponent<global::Skills>();
         player.m_skills.m_skills.Add(new global::Skills.SkillDef { m_skill = global::Skills.SkillType.Swords });
