@@ -568,7 +568,15 @@ public class MineRock5 : MonoBehaviour
     }
     public DropTable m_dropItems = new DropTable();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Damage(long sender, HitData hit, int hitAreaIndex) { m_dropItems.GetDropList(); }
+    public void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
+    {
+        HitArea area = GetHitArea(hitAreaIndex);
+        if (area == null) return;
+        area.m_health -= hit.GetTotalDamage();
+        if (area.m_health <= 0f) m_spawned.AddRange(m_dropItems.GetDropList());
+    }
+    /// What the broken areas dropped.
+    public List<GameObject> m_spawned = new List<GameObject>();
 }
 
 public class TreeBase : MonoBehaviour
