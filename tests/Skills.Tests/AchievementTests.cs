@@ -21,4 +21,14 @@ public class AchievementTests
         Assert.Contains("skills.ach.deer_slayer", HudDock.Tracked.Keys);
         Assert.Contains(HudDock.Lines(), line => line.Contains("First Blood"));
     }
+
+    [Fact]
+    public void AFourthPinReleasesTheOldest()
+    {
+        Player player = Start.LocalPlayer();
+        foreach (string id in new[] { "timber", "long_walk", "stonemason", "deer_slayer" })
+            AchievementTracker.Track(id, true);
+        Assert.Equal(new[] { "long_walk", "stonemason", "deer_slayer" }, AchievementRules.GetPinnedIds(player.m_customData));
+        Assert.DoesNotContain("skills.ach.timber", HudDock.Tracked.Keys);
+    }
 }

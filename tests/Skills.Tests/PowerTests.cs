@@ -62,7 +62,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void AdminButtonsGrantAllAndResetAfterConfirmation()
+    public void AdminButtonsGrantAllAndResetAfterConfirmationOnlyForAnAdminWithAPlayer()
     {
         World();
         Player player = Start.LocalPlayer();
@@ -78,6 +78,10 @@ public class PowerTests
         KitConfirm.Open.Answer(true);
         Assert.False(player.HaveUniqueKey(fight));
 
+        var net = new GameObject("ZNet").AddComponent<ZNet>();
+        net.m_isServer = false;
+        Assert.False(page.Press("grant_all_powers"));
+        Object.DestroyImmediate(net.gameObject);
         Object.DestroyImmediate(player.gameObject);
         Assert.False(page.Press("grant_all_powers"));
     }

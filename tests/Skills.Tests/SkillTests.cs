@@ -16,12 +16,17 @@ public class SkillTests
     }
 
     [Fact]
-    public void ALocalRaiseShowsItsGainRow()
+    public void ALocalLevelUpShowsItsGainRowOnlyWhileGainsAreShown()
     {
         Player player = Start.LocalPlayer();
         Swords(player);
         HudPickup.Shown.Clear();
+        var show = Start.Get<bool>("show_skill_gains");
+        show.Value = false;
         player.RaiseSkill(global::Skills.SkillType.Swords, 1f);
+        Assert.Empty(HudPickup.Shown);
+        show.Value = true;
+        player.RaiseSkill(global::Skills.SkillType.Swords, 2f);
         Assert.Contains("skill:Swords", HudPickup.Shown.Keys);
     }
 
