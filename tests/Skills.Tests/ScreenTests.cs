@@ -57,4 +57,18 @@ public class ScreenTests
         Assert.Contains("$skill_swords", perks);
         Assert.Contains("Foraging", perks);
     }
+
+    [Fact]
+    public void TheAttuneToggleOnThePowersPageSwitchesThePower()
+    {
+        Player player = PowerTests.Fighter();
+        player.UpdateGuardianPower(1f);
+        KitHostStrip window = KitHostStrip.OpenWindow(SkillsScreen.TrophiesTab, new[] { SkillsScreen.TrophiesTab }, 620);
+        KitToggle attune = window.Body.GetComponentsInChildren<KitToggle>().Single(t => t.Label.text == "Attune");
+        Assert.True(attune.isOn);
+        attune.isOn = false;
+        Assert.Empty(PassivePowers.Active(player));
+        attune.isOn = true;
+        Assert.Equal(new[] { "GP_Eikthyr" }, PassivePowers.Active(player));
+    }
 }
