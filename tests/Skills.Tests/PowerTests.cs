@@ -113,6 +113,29 @@ public class PowerTests
         Assert.Empty(HudEffectRows.Rows);
     }
 
+    /// Kills a boss on this host with the game's own evidence (defeat key, destroy) and runs the
+    /// server ticks; true when the local player got the fight key.
+    static bool Kill(Player player, ZNet net, string name, string key, uint id, bool evidence = true)
+    {
+        var boss = new GameObject(name + "(Clone)");
+        var view = boss.AddComponent<ZNetView>();
+        view.m_zdo.m_uid = new ZDOID(ZNet.GetUID(), id);
+        view.m_zdo.m_prefab = name.GetStableHashCode();
+        var character = boss.AddComponent<Character>();
+        character.m_nview = view;
+        character.m_boss = true;
+        character.m_defeatSetGlobalKey = key;
+        string fight = PassivePowerRules.FightKey(key);
+        character.OnDeath();
+        if (evidence)
+        {
+            ZoneSystem.instance.RPC_SetGlobalKey(0L, key);
+            ZDOMan.instance.DestroyZDO(view.m_zdo);
+        }
+        for (int i = 0; i < 15 && !player.HaveUniqueKey(fight); i++) { Frames.Run(1f); net.Update(); }
+        return player.HaveUniqueKey(fight);
+    }
+
     [Fact]
     public void ABossDeathConfirmedByTheGameCreditsTheFightKeyToPlayersInRange()
     {
@@ -124,21 +147,11 @@ public class PowerTests
         var net = new GameObject("ZNet").AddComponent<ZNet>();
         try
         {
-            var boss = new GameObject("Eikthyr(Clone)");
-            var view = boss.AddComponent<ZNetView>();
-            view.m_zdo.m_uid = new ZDOID(ZNet.GetUID(), 50u);
-            view.m_zdo.m_prefab = "Eikthyr".GetStableHashCode();
-            var character = boss.AddComponent<Character>();
-            character.m_nview = view;
-            character.m_boss = true;
-            character.m_defeatSetGlobalKey = "defeated_eikthyr";
-            string fight = PassivePowerRules.FightKey("defeated_eikthyr");
-
-            character.OnDeath();
-            ZoneSystem.instance.RPC_SetGlobalKey(0L, "defeated_eikthyr");
-            ZDOMan.instance.DestroyZDO(view.m_zdo);
-            for (int i = 0; i < 15 && !player.HaveUniqueKey(fight); i++) { Frames.Run(1f); net.Update(); }
-            Assert.True(player.HaveUniqueKey(fight));
+            Assert.False(Kill(player, net, "Eikthyr", "defeated_eikthyr", 50u, evidence: false));
+            player.transform.position = new Vector3(500f, 0f, 0f);
+            Assert.False(Kill(player, net, "Eikthyr", "defeated_eikthyr", 51u));
+            player.transform.position = Vector3.zero;
+            Assert.True(Kill(player, net, "TheElder", "defeated_gdking", 52u));
         }
         finally
         {
