@@ -31,4 +31,16 @@ public class AchievementTests
         Assert.Equal(new[] { "long_walk", "stonemason", "deer_slayer" }, AchievementRules.GetPinnedIds(player.m_customData));
         Assert.DoesNotContain("skills.ach.timber", HudDock.Tracked.Keys);
     }
+
+    [Fact]
+    public void ACookedDishCountsAndABurntOneDoesNot()
+    {
+        Player player = Start.LocalPlayer();
+        var station = new UnityEngine.GameObject("piece_cookingstation").AddComponent<CookingStation>();
+        station.m_overCookedItem = new UnityEngine.GameObject("CookedMeat_Burnt").AddComponent<ItemDrop>();
+        station.SpawnItem("CookedMeat_Burnt", 0, UnityEngine.Vector3.zero);
+        Assert.Equal(0f, AchievementRules.GetProgress(player.m_customData, "cook"));
+        station.SpawnItem("CookedMeat", 0, UnityEngine.Vector3.zero);
+        Assert.Equal(1f, AchievementRules.GetProgress(player.m_customData, "cook"));
+    }
 }
