@@ -19,12 +19,14 @@ namespace CyriBex.Core
     /// Player stats that several modules add to; StatCaps keeps one row per value.
     public enum Stat
     {
-        MovementSpeed, CarryWeight, AttackDamage, DamageBonus, AttackStamina, ToolDiscount, WorkSpeed,
-        RunStamina, RunStaminaGain, JumpStamina, JumpStaminaGain, SwimStamina, SwimGain, SneakStamina, SneakGain,
-        DodgeStamina, Block, BlockGain, Stagger, StaggerReduction, FallDamage, AllResistance,
+        MovementSpeed, CarryWeight, AttackDamage, AttackStamina, ToolDiscount, WorkSpeed,
+        RunStamina, JumpStamina, SwimStamina, SneakStamina,
+        DodgeStamina, Block, Stagger, FallDamage, AllResistance,
         FireResistance, FrostResistance, LightningResistance, PoisonResistance, Value,
-        // Older names of the same rows.
-        MoveSpeed = MovementSpeed, Sneak = SneakStamina,
+        // Other names of the same rows: a share recorded under one is read under the other.
+        MoveSpeed = MovementSpeed, Sneak = SneakStamina, DamageBonus = AttackDamage,
+        RunStaminaGain = RunStamina, JumpStaminaGain = JumpStamina, SwimGain = SwimStamina, SneakGain = SneakStamina,
+        BlockGain = Block, StaggerReduction = Stagger,
         FireResist = FireResistance, FrostResist = FrostResistance, LightningResist = LightningResistance, PoisonResist = PoisonResistance
     }
 
@@ -273,8 +275,16 @@ namespace CyriBex.Core
         /// The share, capped for its stat, as a value added to the base.
         public static float Added(Stat stat, StatSource source, Player player, float share) { return StatCaps.Source(stat, source, share); }
 
-        /// The share as a multiplier: 1 plus the capped add.
-        public static float Factor(Stat stat, StatSource source, Player player, float share) { return 1f + Added(stat, source, player, share); }
+        /// Rows whose share is a cut: the stamina costs, stagger, fall damage and the tool discount.
+        static readonly HashSet<Stat> Cuts = new HashSet<Stat> { Stat.AttackStamina, Stat.ToolDiscount, Stat.RunStamina,
+            Stat.JumpStamina, Stat.SwimStamina, Stat.SneakStamina, Stat.DodgeStamina, Stat.Block, Stat.Stagger, Stat.FallDamage };
+
+        /// The share as a multiplier: 1 less the capped share on a cut row, else 1 plus it.
+        public static float Factor(Stat stat, StatSource source, Player player, float share)
+        {
+            float added = Added(stat, source, player, share);
+            return Cuts.Contains(stat) ? 1f - added : 1f + added;
+        }
 
         public static float Total(Stat stat, StatSource source, Player player)
         {

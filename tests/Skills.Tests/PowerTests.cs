@@ -205,6 +205,9 @@ public class PowerTests
         Assert.Equal(4, PassivePowers.Level(player, "GP_Eikthyr"));
         Assert.Equal(0.03f, PassivePowers.Share(Stat.MovementSpeed, player), 4);
         Assert.Equal(0f, ((SE_Stats)ObjectDB.instance.GetStatusEffect(hash)).m_speedModifier);
+        float drain = 10f;
+        player.GetSEMan().ModifyRunStaminaDrain(10f, ref drain);
+        Assert.Equal(9.5f, drain, 3);
     }
 
     [Fact]
