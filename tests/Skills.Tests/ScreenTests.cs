@@ -71,4 +71,21 @@ public class ScreenTests
         attune.isOn = true;
         Assert.Equal(new[] { "GP_Eikthyr" }, PassivePowers.Active(player));
     }
+
+    [Fact]
+    public void WithTheInventorySurfaceTheKeyShowsTheInventoryOnTheAchievementsTab()
+    {
+        Start.LocalPlayer();
+        Start.Get<string>("skills_screen_key").Value = "K";
+        for (KitHostStrip old; (old = Object.FindFirstObjectByType<KitHostStrip>()) != null;) Object.DestroyImmediate(old.gameObject);
+        InventoryGui.instance = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        KitHostStrip strip = new GameObject("Strip").AddComponent<KitHostStrip>();
+        try
+        {
+            Keys.Press("K");
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(SkillsScreen.AchievementsTab, strip.Current);
+        }
+        finally { Object.DestroyImmediate(InventoryGui.instance.gameObject); InventoryGui.instance = null; }
+    }
 }
