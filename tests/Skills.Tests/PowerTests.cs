@@ -38,11 +38,18 @@ public class PowerTests
         BossDiscovery.Reset();
     }
 
-    internal static Player Fighter()
+    /// A local player with a status effect manager, in the world above.
+    internal static Player Living()
     {
         World();
         Player player = Start.LocalPlayer();
         player.m_seman = new SEMan(player);
+        return player;
+    }
+
+    internal static Player Fighter()
+    {
+        Player player = Living();
         player.AddUniqueKey(PassivePowerRules.FightKey("defeated_eikthyr"));
         return player;
     }
@@ -64,9 +71,7 @@ public class PowerTests
     [Fact]
     public void AdminButtonsGrantAllAndResetAfterConfirmationOnlyForAnAdminWithAPlayer()
     {
-        World();
-        Player player = Start.LocalPlayer();
-        player.m_seman = new SEMan(player);
+        Player player = Living();
         string fight = PassivePowerRules.FightKey("defeated_eikthyr");
         SettingsPage page = Settings.Pages["skills"];
 
@@ -139,9 +144,7 @@ public class PowerTests
     [Fact]
     public void ABossDeathConfirmedByTheGameCreditsTheFightKeyToPlayersInRange()
     {
-        World();
-        Player player = Start.LocalPlayer();
-        player.m_seman = new SEMan(player);
+        Player player = Living();
         ZRoutedRpc.instance = new ZRoutedRpc();
         ZDOMan.instance = new ZDOMan();
         var net = new GameObject("ZNet").AddComponent<ZNet>();

@@ -9,12 +9,19 @@ namespace CyriBex.Skills.Tests;
 
 public class ScreenTests
 {
+    /// Closes the windows earlier tests opened, so the one a key opens is the only strip found.
+    static void CloseWindows()
+    {
+        for (KitHostStrip old; (old = Object.FindFirstObjectByType<KitHostStrip>()) != null;) Object.DestroyImmediate(old.gameObject);
+    }
+
     [Fact]
     public void TheScreenKeyOpensTheAchievementsWindowUnlessThePlayerIsDead()
     {
         Player player = Start.LocalPlayer();
         Start.Get<string>("skills_screen_key").Value = "K";
         PanelOwners.Taken.Add(PanelSurface.Inventory);
+        CloseWindows();
         try
         {
             int requests = 0;
@@ -77,7 +84,7 @@ public class ScreenTests
     {
         Start.LocalPlayer();
         Start.Get<string>("skills_screen_key").Value = "K";
-        for (KitHostStrip old; (old = Object.FindFirstObjectByType<KitHostStrip>()) != null;) Object.DestroyImmediate(old.gameObject);
+        CloseWindows();
         InventoryGui.instance = new GameObject("InventoryGui").AddComponent<InventoryGui>();
         KitHostStrip strip = new GameObject("Strip").AddComponent<KitHostStrip>();
         try
