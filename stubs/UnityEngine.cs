@@ -229,7 +229,7 @@ namespace UnityEngine
         public Transform Find(string n)
         {
             Transform at = this;
-            foreach (string part in n.Split('/')) if ((at = at?.Children.FirstOrDefault(c => c.name == part)) == null) return null;
+            foreach (string part in n.Split('/')) if ((at = at.Children.FirstOrDefault(c => c.name == part)) == null) return null;
             return at;
         }
         public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t._parent) if (t == other) return true; return false; }
