@@ -275,9 +275,10 @@ namespace CyriBex.Core
         /// The share, capped for its stat, as a value added to the base.
         public static float Added(Stat stat, StatSource source, Player player, float share) { return StatCaps.Source(stat, source, share); }
 
-        /// Rows whose share is a cut: the stamina costs, stagger, fall damage and the tool discount.
+        /// Rows whose share is a cut: the stamina costs, stagger, fall damage, the tool discount and the damage a resistance takes.
         static readonly HashSet<Stat> Cuts = new HashSet<Stat> { Stat.AttackStamina, Stat.ToolDiscount, Stat.RunStamina,
-            Stat.JumpStamina, Stat.SwimStamina, Stat.SneakStamina, Stat.DodgeStamina, Stat.Block, Stat.Stagger, Stat.FallDamage };
+            Stat.JumpStamina, Stat.SwimStamina, Stat.SneakStamina, Stat.DodgeStamina, Stat.Block, Stat.Stagger, Stat.FallDamage,
+            Stat.AllResistance, Stat.FireResistance, Stat.FrostResistance, Stat.LightningResistance, Stat.PoisonResistance };
 
         /// The share as a multiplier: 1 less the capped share on a cut row, else 1 plus it.
         public static float Factor(Stat stat, StatSource source, Player player, float share)
@@ -290,12 +291,35 @@ namespace CyriBex.Core
         {
             return Sources.TryGetValue((stat, source), out var list) ? StatCaps.Source(stat, source, list.Sum(s => s(player))) : 0f;
         }
+
+        static float Total(Stat stat, Player player) { return Total(stat, StatSource.Equipment, player) + Total(stat, StatSource.World, player); }
+
+        static StatSources() { new Harmony("miteren.cyribex.core.stats").PatchAll(typeof(GameRows)); }
+
+        /// The rows that modules leave to this library: the registered totals of movement speed and of a tool swing's speed.
+        static class GameRows
+        {
+            [HarmonyPatch(typeof(SEMan), "ApplyStatusEffectSpeedMods"), HarmonyPostfix]
+            static void Speed(SEMan __instance, ref float speed)
+            {
+                if (__instance.m_character is Player player) speed *= 1f + Total(Stat.MovementSpeed, player);
+            }
+
+            [HarmonyPatch(typeof(CharacterAnimEvent), "CustomFixedUpdate"), HarmonyPostfix]
+            static void Swing(Character ___m_character, Animator ___m_animator)
+            {
+                if (___m_character is Player player && player.InAttack() && ___m_animator != null)
+                    ___m_animator.speed *= 1f + Total(Stat.WorkSpeed, player);
+            }
+        }
     }
 
     public static class StatCaps
     {
         public class Row { public Stat Stat; public float Min = -1f, Max = 1f; }
-        public static readonly List<Row> Rows = Enum.GetValues(typeof(Stat)).Cast<Stat>().Distinct().OrderBy(s => (int)s).Select(s => new Row { Stat = s }).ToList();
+        /// Shares are fractions of the base; carry weight is an amount added to it.
+        public static readonly List<Row> Rows = Enum.GetValues(typeof(Stat)).Cast<Stat>().Distinct().OrderBy(s => (int)s)
+            .Select(s => s == Stat.CarryWeight ? new Row { Stat = s, Min = -1000f, Max = 1000f } : new Row { Stat = s }).ToList();
 
         public static float Source(Stat stat, StatSource source, float share)
         {

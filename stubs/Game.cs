@@ -350,6 +350,17 @@ public class SEMan
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(HitData hit, Character attacker) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir) { speed *= 1f + m_statusEffects.OfType<SE_Stats>().Sum(s => s.m_speedModifier); }
+}
+
+public class CharacterAnimEvent : MonoBehaviour
+{
+    public Character m_character;
+    public Animator m_animator;
+    /// Each step starts the animation at its normal speed.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CustomFixedUpdate(float fixedDeltaTime) { if (m_animator != null) m_animator.speed = 1f; }
 }
 
 public class HitData

@@ -175,6 +175,8 @@ namespace UnityEngine
 
     public class Coroutine { }
 
+    public class Animator : Behaviour { public float speed = 1f; }
+
     /// Runs the engine's frame loop by hand.
     public static class Frames
     {

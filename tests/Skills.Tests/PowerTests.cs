@@ -7,14 +7,15 @@ namespace CyriBex.Skills.Tests;
 
 public class PowerTests
 {
-    /// Two bosses whose trophies stands take for GP_Eikthyr and GP_TheElder, and those powers in ObjectDB.
+    /// Bosses whose trophies stands take for their GP_ powers, and those powers in ObjectDB.
     internal static void World()
     {
         if (ZNetScene.instance != null) return;
         var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
         var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
-        foreach (var (name, key) in new[] { ("Eikthyr", "defeated_eikthyr"), ("TheElder", "defeated_gdking") })
+        foreach (var (name, key) in new[] { ("Eikthyr", "defeated_eikthyr"), ("TheElder", "defeated_gdking"),
+            ("Bonemass", "defeated_bonemass"), ("Fader", "defeated_fader") })
         {
             var trophy = new GameObject("Trophy" + name).AddComponent<ItemDrop>();
             trophy.m_itemData.m_shared.m_name = "$item_trophy_" + name;
@@ -52,6 +53,68 @@ public class PowerTests
         Player player = Living();
         player.AddUniqueKey(PassivePowerRules.FightKey("defeated_eikthyr"));
         return player;
+    }
+
+    /// A living local player who has fought one boss that many times, its passive in place.
+    static Player Earned(string boss, string key, int kills)
+    {
+        Player player = Living();
+        player.AddUniqueKey(PassivePowerRules.FightKey(key));
+        player.m_customData[PowerMasteryRules.KillPrefix + "GP_" + boss] = kills.ToString();
+        player.UpdateGuardianPower(1f);
+        return player;
+    }
+
+    [Fact]
+    public void AResistanceShareLowersAHitOnTheLocalPlayerOnly()
+    {
+        Player player = Earned("Bonemass", "defeated_bonemass", 3);
+        var hit = new HitData();
+        hit.m_damage.m_poison = 100f;
+        player.GetSEMan().OnDamaged(hit, null);
+        Assert.Equal(50f, hit.m_damage.m_poison, 3);
+        Player.m_localPlayer = null;
+        player.GetSEMan().OnDamaged(hit, null);
+        Assert.Equal(50f, hit.m_damage.m_poison, 3);
+    }
+
+    [Fact]
+    public void FadersCarryWeightIsAddedWhileThePlayerLives()
+    {
+        Player player = Earned("Fader", "defeated_fader", 5);
+        Assert.Equal(325f, player.GetMaxCarryWeight(), 3);
+        player.OnDeath();
+        Assert.Equal(300f, player.GetMaxCarryWeight(), 3);
+    }
+
+    [Fact]
+    public void ASpeedShareChangesTheLocalPlayersMovementSpeed()
+    {
+        Player player = Earned("Eikthyr", "defeated_eikthyr", 4);
+        float speed = 10f;
+        player.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.zero);
+        Assert.Equal(10.3f, speed, 3);
+        Player.m_localPlayer = null;
+        speed = 10f;
+        player.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.zero);
+        Assert.Equal(10f, speed, 3);
+    }
+
+    [Fact]
+    public void AWoodcuttingBonusSpeedsUpAChopSwing()
+    {
+        Player player = Earned("TheElder", "defeated_gdking", 2);
+        player.m_rightItem = new ItemDrop.ItemData();
+        player.m_rightItem.m_shared.m_damages.m_chop = 10f;
+        player.m_attacking = true;
+        var anim = player.gameObject.AddComponent<CharacterAnimEvent>();
+        anim.m_character = player;
+        anim.m_animator = player.gameObject.AddComponent<Animator>();
+        anim.CustomFixedUpdate(0.02f);
+        Assert.Equal(1.1f, anim.m_animator.speed, 3);
+        player.OnDeath();
+        anim.CustomFixedUpdate(0.02f);
+        Assert.Equal(1f, anim.m_animator.speed, 3);
     }
 
     [Fact]
