@@ -145,6 +145,8 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public void Awake() { s_players.Add(this); }
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public HashSet<string> m_uniques = new HashSet<string>();
     public List<Food> m_foods = new List<Food>();
@@ -202,7 +204,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetUniqueKeys() { m_uniques.Clear(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
+    public void OnDestroy() { s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ActivateGuardianPower()
     {
@@ -281,7 +283,7 @@ public class SE_Stats : StatusEffect
     public float m_eitrRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
     public float m_runStaminaDrainModifier, m_jumpStaminaUseModifier, m_swimStaminaUseModifier, m_sneakStaminaUseModifier;
-    public float m_blockStaminaUseModifier, m_blockStaminaUseFlatValue, m_staggerModifier, m_speedModifier;
+    public float m_blockStaminaUseModifier, m_blockStaminaUseFlatValue, m_staggerModifier, m_speedModifier, m_swimSpeedModifier;
     public HitData.DamageTypes m_percentigeDamageModifiers;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -471,7 +473,7 @@ public class Fish : MonoBehaviour
 {
     public ZNetView m_nview;
     public ItemDrop m_itemDrop;
-    public bool m_waypointFF;
+    public FishingFloat m_waypointFF;
     public float m_baitRange = 10f;
     public List<BaitSetting> m_baits = new List<BaitSetting>();
     public FishingFloat m_failedBait;
@@ -491,7 +493,7 @@ public class Fish : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(Humanoid character) { return character != null && character.Pickup(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Pickup(long uid) { }
+    public void RPC_Pickup(long uid) { Pickup(Player.s_players.FirstOrDefault(p => p.GetPlayerID() == uid)); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RandomizeWaypoint(bool canHook, float timeNow) { return canHook; }
 }
@@ -512,10 +514,11 @@ public class FishingFloat : MonoBehaviour
     public void SetCatch(Fish fish) { m_catch = fish; }
     public Transform GetRodTop(Character owner) { return m_rodTop; }
     public float m_nibbleTime;
+    public void Awake() { m_allInstances.Add(this); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroy() { }
+    public void OnDestroy() { m_allInstances.Remove(this); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Nibble(long sender, ZDOID fishID, bool correctBait) { m_nibbleTime = Time.time; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -666,7 +669,15 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public RectTransform m_statusEffectListRoot;
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
+    public List<StatusEffect> m_tempStatusEffects = new List<StatusEffect>();
     public RectTransform m_foodBarRoot;
+    /// Each frame the local player's HUD effects are collected into the Hud's own list and shown.
+    public void Update()
+    {
+        m_tempStatusEffects.Clear();
+        Player.m_localPlayer?.GetSEMan()?.GetHUDStatusEffects(m_tempStatusEffects);
+        UpdateStatusEffects(m_tempStatusEffects);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -827,6 +838,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
     public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public static readonly ZDOID None = new ZDOID(0L, 0u);
+    public override string ToString() { return UserID + ":" + ID; }
 }
 
 public static class ZDOVars
@@ -994,6 +1006,8 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
     public bool m_visible;
     public static bool IsVisible() { return instance != null && instance.m_visible; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() { instance = this; }
     public void Show(Container container, int activeGroup = 1) { m_visible = true; }
     public void Hide() { m_visible = false; }
 }

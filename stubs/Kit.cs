@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyriBex.Core;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -241,6 +242,9 @@ namespace CyriBex.UI
             go.GetComponent<LayoutElement>().preferredHeight = height;
             var list = go.AddComponent<KitList>();
             list.Content = (RectTransform)Box(go.transform, "Content").transform;
+            var scroll = go.AddComponent<ScrollRect>();
+            scroll.content = list.Content;
+            scroll.viewport = (RectTransform)go.transform;
             return list;
         }
 
@@ -355,6 +359,18 @@ namespace CyriBex.UI
         public static readonly Dictionary<string, Tab> Tabs = new Dictionary<string, Tab>();
         public string Current;
         public RectTransform Body;
+
+        static KitHostStrip() { new Harmony("miteren.cyribex.ui.hoststrip").PatchAll(typeof(InventoryStrip)); }
+
+        /// The inventory GUI gets its host strip when it wakes.
+        static class InventoryStrip
+        {
+            [HarmonyPatch(typeof(InventoryGui), "Awake"), HarmonyPostfix]
+            static void Awake(InventoryGui __instance)
+            {
+                if (__instance.GetComponent<KitHostStrip>() == null) __instance.gameObject.AddComponent<KitHostStrip>();
+            }
+        }
 
         public static void Register(string id, string title, string icon, Action<RectTransform> build, Action hide,
             Func<bool> visible, int order, float panelWidth = 0f)

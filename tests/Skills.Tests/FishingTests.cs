@@ -34,6 +34,37 @@ public class FishingTests
         player.Pickup(fish);
         FishingLoopRules.Read(player.m_customData[key], out count, out _);
         Assert.Equal(1, count);
+
+        var second = Fish().GetComponent<Fish>();
+        flo.Catch(second, player);
+        player.m_playerID = 7L;
+        second.RPC_Pickup(7L);
+        FishingLoopRules.Read(player.m_customData[key], out count, out _);
+        Assert.Equal(2, count);
+    }
+
+    [Fact]
+    public void AFishNearABaitedFloatWandersHalfAsLongUnlessItHeadsForAFloat()
+    {
+        Start.Plugin();
+        var bait = new GameObject("Bait").AddComponent<ItemDrop>();
+        bait.m_itemData.m_shared.m_name = "$item_bait";
+        var fish = Fish().GetComponent<Fish>();
+        fish.m_baits.Add(new Fish.BaitSetting { m_bait = bait, m_chance = 0.5f });
+        var flo = new GameObject("float").AddComponent<FishingFloat>();
+        flo.m_bait = bait.m_itemData;
+        flo.transform.position = new Vector3(3f, 0f, 0f);
+        try
+        {
+            fish.m_swimTimer = 6f;
+            fish.RandomizeWaypoint(true, 0f);
+            Assert.Equal(3f, fish.m_swimTimer, 3);
+            fish.m_waypointFF = flo;
+            fish.m_swimTimer = 6f;
+            fish.RandomizeWaypoint(true, 0f);
+            Assert.Equal(6f, fish.m_swimTimer, 3);
+        }
+        finally { Object.DestroyImmediate(flo.gameObject); }
     }
 
     [Fact]

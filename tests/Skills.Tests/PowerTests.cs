@@ -171,6 +171,22 @@ public class PowerTests
     }
 
     [Fact]
+    public void EachFrameTheHudsOwnListGivesItsPassiveToTheRows()
+    {
+        Player player = Fighter();
+        player.UpdateGuardianPower(1f);
+        var hud = new GameObject("Hud").AddComponent<Hud>();
+        try
+        {
+            HudEffectRows.Rows.Clear();
+            Frames.Run();
+            Assert.Single(HudEffectRows.Rows);
+            Assert.Empty(hud.m_tempStatusEffects);
+        }
+        finally { Object.DestroyImmediate(hud.gameObject); }
+    }
+
+    [Fact]
     public void ThePowerHudShowsAPassiveRowUntilThePlayerDies()
     {
         Player player = Fighter();
@@ -200,7 +216,7 @@ public class PowerTests
             ZoneSystem.instance.RPC_SetGlobalKey(0L, key);
             ZDOMan.instance.DestroyZDO(view.m_zdo);
         }
-        for (int i = 0; i < 15 && !player.HaveUniqueKey(fight); i++) { Frames.Run(1f); net.Update(); }
+        for (int i = 0; i < 15; i++) { Frames.Run(1f); net.Update(); }
         return player.HaveUniqueKey(fight);
     }
 
@@ -218,6 +234,9 @@ public class PowerTests
             Assert.False(Kill(player, net, "Eikthyr", "defeated_eikthyr", 51u));
             player.transform.position = Vector3.zero;
             Assert.True(Kill(player, net, "TheElder", "defeated_gdking", 52u));
+            Assert.True(Kill(player, net, "Eikthyr", "defeated_eikthyr", 53u));
+            Kill(player, net, "Eikthyr", "defeated_eikthyr", 54u);
+            Assert.Equal(2, PowerMasteryRules.Kills(player.m_customData, "GP_Eikthyr"));
         }
         finally
         {

@@ -85,8 +85,7 @@ public class ScreenTests
         Start.LocalPlayer();
         Start.Get<string>("skills_screen_key").Value = "K";
         CloseWindows();
-        InventoryGui.instance = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-        KitHostStrip strip = new GameObject("Strip").AddComponent<KitHostStrip>();
+        KitHostStrip strip = new GameObject("InventoryGui").AddComponent<InventoryGui>().GetComponent<KitHostStrip>();
         try
         {
             Keys.Press("K");
