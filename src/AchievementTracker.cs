@@ -126,6 +126,11 @@ namespace CyriBex.Skills
         /// </summary>
         private static string GoalKey(string id) => "skills.ach." + id;
 
+        /// <summary>
+        /// With no local player the list is empty.
+        /// </summary>
+        public static List<AchievementState> Tracked() { return AchievementRules.Tracked(Player.m_localPlayer?.m_customData); }
+
         // Pinning an achievement shows it in the tracked block; unpinning takes it back off, whatever its progress.
         public static void Track(string id, bool on)
         {

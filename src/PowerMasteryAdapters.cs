@@ -138,6 +138,10 @@ internal static class PowerMasteryAdapters {
         private static void Dodge(Character ___m_character, ref float staminaUse, bool minZero) {
             Stamina(minZero, Stat.DodgeStamina, ___m_character, ref staminaUse);
         }
+        [HarmonyPatch(typeof(SEMan), "ModifyBlockStaminaUsage"), HarmonyPostfix]
+        private static void Block(Character ___m_character, ref float staminaUse, bool minZero) {
+            Stamina(minZero, Stat.Block, ___m_character, ref staminaUse);
+        }
         [HarmonyPatch(typeof(Attack), "GetAttackStamina"), HarmonyPostfix]
         private static void ToolCost(Humanoid ___m_character, ItemDrop.ItemData ___m_weapon,
                 ref float __result) {

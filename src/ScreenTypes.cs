@@ -8,7 +8,7 @@ public enum AchievementTab { All, Active, Done, Tracked }
 
 public enum TrophyFilter { All, Collected, Missing, Bosses }
 
-public enum TextKind { Runestone, Lore, Hugin, Dream, Other }
+public enum TextKind { Runestone, Hugin, Dream, Other }
 
 /// What the open key does: nothing, show the inventory with the tab, or select the tab only.
 public enum InventoryOpen { Ignore, Show, TabOnly }

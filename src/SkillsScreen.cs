@@ -568,9 +568,9 @@ public static class SkillsScreen
         var body = Kit.Label(_textDetail.Content, "Text", entry.Body);
         WrapText(body);
         body.color = Theme.Text;
-        // The map button appears only for lore texts that have a stored location in the current
+        // The map button appears only for runestone texts that have a stored location in the current
         // world. The coordinates are captured for the click.
-        if (entry.Kind != TextKind.Lore || ZNet.instance == null || Minimap.instance == null
+        if (entry.Kind != TextKind.Runestone || ZNet.instance == null || Minimap.instance == null
             || !TextRules.TryLocation(Player.m_localPlayer?.m_customData, entry.Id,
                 ZNet.instance.GetWorldUID(), out var x, out var y, out var z)) return;
         // Close the inventory first, then open the map on the spot.

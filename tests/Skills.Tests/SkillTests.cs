@@ -31,6 +31,18 @@ public class SkillTests
     }
 
     [Fact]
+    public void DefenseLowersTheBlockStaminaCost()
+    {
+        Player player = Start.LocalPlayer();
+        player.m_seman = new SEMan(player);
+        Swords(player);
+        player.m_skills.GetSkill((global::Skills.SkillType)SkillPerkRules.Defense).m_level = 50f;
+        float cost = 10f;
+        player.GetSEMan().ModifyBlockStaminaUsage(10f, ref cost);
+        Assert.Equal(9.5f, cost, 3);
+    }
+
+    [Fact]
     public void CatchUpSpeedsASkillBelowItsBestAndKeepsTheBestInCustomData()
     {
         Player player = Start.LocalPlayer();
