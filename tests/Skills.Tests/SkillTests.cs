@@ -33,8 +33,7 @@ public class SkillTests
     [Fact]
     public void DefenseLowersTheBlockStaminaCost()
     {
-        Player player = Start.LocalPlayer();
-        player.m_seman = new SEMan(player);
+        Player player = PowerTests.Living();
         Swords(player);
         player.m_skills.GetSkill((global::Skills.SkillType)SkillPerkRules.Defense).m_level = 50f;
         float cost = 10f;
