@@ -91,8 +91,8 @@ namespace CyriBex.Skills
 		// does not erase what was already earned.
 		public const string ProgressPrefix = "mw.ach.p.";
 		public const string PinnedPrefix = "mw.ach.pin.";
-		public static string KeyProgress(string id) { return ProgressPrefix + id; }
-		public static string KeyPinned(string id) { return PinnedPrefix + id; }
+		public static string KeyProgress(string id) { return ProgressPrefix + (Find(id)?.Id ?? id); }
+		public static string KeyPinned(string id) { return PinnedPrefix + (Find(id)?.Id ?? id); }
 
 		// Click order of the pinned goals, a comma list of ids, oldest first. Kept
 		// apart from the progress and pin keys, and preserved by Export.
@@ -161,7 +161,7 @@ namespace CyriBex.Skills
 			{
 				customData[KeyPinned(id)] = "false";
 				WriteOrder(customData, ActivePins(customData));
-				return true;
+				return false;
 			}
 
 			// A goal that is already met has nothing to track.
@@ -330,8 +330,8 @@ namespace CyriBex.Skills
 			if (progress >= def.Goal) return "";
 			if (string.Equals(def.Unit, "km", StringComparison.OrdinalIgnoreCase))
 			{
-				// Metres in, kilometres out: 4210 m with the 20000 goal shows "4.2 / 20 km".
-				var km = progress / 1000f;
+				// Metres in, kilometres out, floored: 4290 m with the 20000 goal shows "4.2 / 20 km".
+				var km = (float)Math.Floor(progress / 100f) / 10f;
 				var goalKm = def.Goal / 1000f;
 				return km.ToString("0.#", CultureInfo.InvariantCulture) + " / " + goalKm.ToString("0", CultureInfo.InvariantCulture) + " km";
 			}

@@ -92,10 +92,11 @@ namespace CyriBex.Skills
         }
 
         /// <summary>
-        /// The id is appended as given, with no case folding.
+        /// A known id is appended in the table's spelling, so any casing reads the same key; an
+        /// unknown id is appended as given.
         /// </summary>
-        public static string KeyProgress(string id) { return ProgressPrefix + id; }
-        public static string KeyPinned(string id) { return PinnedPrefix + id; }
+        public static string KeyProgress(string id) { return ProgressPrefix + (Find(id)?.Id ?? id); }
+        public static string KeyPinned(string id) { return PinnedPrefix + (Find(id)?.Id ?? id); }
 
         // The order the pins were made in, kept as its own key beside the pin flags.
         public const string PinOrderKey = "mw.ach.order";
@@ -353,9 +354,9 @@ namespace CyriBex.Skills
 
             if (string.Equals(def.Unit, "km", StringComparison.OrdinalIgnoreCase))
             {
-                // For example 6400 metres gives "6.4 / 20 km", with one decimal for the progress
-                // and none for the goal; the unit test is case-insensitive.
-                float km = progress / 1000f;
+                // For example 6400 metres gives "6.4 / 20 km", with one decimal for the progress,
+                // floored like the counts, and none for the goal; the unit test is case-insensitive.
+                float km = (float)Math.Floor(progress / 100f) / 10f;
                 float goal = def.Goal / 1000f;
                 return km.ToString("0.#", CultureInfo.InvariantCulture) + " / "
                     + goal.ToString("0", CultureInfo.InvariantCulture) + " km";

@@ -171,8 +171,6 @@ namespace CyriBex.Skills
 						AchievementTracker.Record("stonemason", amount); break;
 					case PlayerStatType.HitsTakenEnemies:
 						AchievementTracker.Record("iron_will", amount); break;
-					case PlayerStatType.EnemyKills:
-						AchievementTracker.Record("first_blood", amount); break;
 				}
 			}
 

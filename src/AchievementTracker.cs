@@ -45,7 +45,6 @@ namespace CyriBex.Skills
                     case PlayerStatType.Tree:
                     case PlayerStatType.TreeTier0:
                     case PlayerStatType.Logs:
-                    case PlayerStatType.MineHits:
                         AchievementTracker.Record("timber", amount);
                         break;
                     case PlayerStatType.DistanceWalk:
@@ -53,15 +52,13 @@ namespace CyriBex.Skills
                     case PlayerStatType.DistanceSail:
                         AchievementTracker.Record("long_walk", amount);
                         break;
+                    case PlayerStatType.MineHits:
                     case PlayerStatType.Mines:
                     case PlayerStatType.MineTier0:
                         AchievementTracker.Record("stonemason", amount);
                         break;
                     case PlayerStatType.HitsTakenEnemies:
                         AchievementTracker.Record("iron_will", amount);
-                        break;
-                    case PlayerStatType.EnemyKills:
-                        AchievementTracker.Record("first_blood", amount);
                         break;
                 }
             }

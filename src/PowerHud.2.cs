@@ -179,7 +179,7 @@ namespace CyriBex.Skills
             // Marks the hash as seen, so End keeps this row.
             string key = Keys.Touch(hash);
             HudEffectRows.Set(key, text, effect.m_icon, time,
-                icon ? HudEffectTone.Muted : HudEffectTone.Ready, selected);
+                icon ? HudEffectTone.Ready : HudEffectTone.Muted, selected);
             HudEffectRows.SetDetail(key, name.Totals);
         }
 

@@ -123,6 +123,9 @@ internal static class PowerHud {
                     PassiveHashes.Add(effect.NameHash());
                 }
             }
+            // The attuned row, drawn last below, is wanted after the passives.
+            if (_on.Value && selected != null && PassivePowers.IsAttuned(selected))
+                PassiveHashes.Add(selectedHash);
             // Suppose a wanted row exists but behind a later one, or a new row would have to sit
             // before existing ones. Then every row is removed and recreated in the current order.
             if (Keys.OutOfOrder(PassiveHashes)) {

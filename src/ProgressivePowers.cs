@@ -167,7 +167,7 @@ namespace CyriBex.Skills
             // Neutral values, as Describe uses them: 1 for Multiplier, 0 for Modifier and Amount.
             Add(list, ScaleKind.Multiplier,
                 "m_healthRegenMultiplier", "m_staminaRegenMultiplier", "m_eitrRegenMultiplier",
-                "m_damageModifier");
+                "m_damageModifier", "m_armorMultiplier");
             Add(list, ScaleKind.Modifier,
                 "m_runStaminaDrainModifier", "m_jumpStaminaUseModifier", "m_attackStaminaUseModifier",
                 "m_blockStaminaUseModifier", "m_dodgeStaminaUseModifier", "m_swimStaminaUseModifier",
@@ -176,7 +176,7 @@ namespace CyriBex.Skills
                 "m_skillLevelModifier", "m_skillLevelModifier2",
                 "m_noiseModifier", "m_stealthModifier",
                 "m_addMaxCarryWeight", "m_speedModifier", "m_swimSpeedModifier",
-                "m_fallDamageModifier", "m_addArmor", "m_armorMultiplier");
+                "m_fallDamageModifier", "m_addArmor");
             Add(list, ScaleKind.Amount,
                 "m_healthOverTime", "m_staminaOverTime", "m_eitrOverTime");
             return list;

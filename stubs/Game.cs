@@ -281,6 +281,7 @@ public class SE_Stats : StatusEffect
     public float m_staminaRegenMultiplier = 1f;
     public float m_healthRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
+    public float m_armorMultiplier = 1f;
     public float m_addMaxCarryWeight;
     public float m_runStaminaDrainModifier, m_jumpStaminaUseModifier, m_swimStaminaUseModifier, m_sneakStaminaUseModifier;
     public float m_blockStaminaUseModifier, m_blockStaminaUseFlatValue, m_staggerModifier, m_speedModifier, m_swimSpeedModifier;

@@ -14,7 +14,9 @@ public class AchievementTests
         AchievementTracker.Track("first_blood", true);
         Assert.Contains("skills.ach.first_blood", HudDock.Tracked.Keys);
 
+        profile.IncrementStat(PlayerStatType.EnemyKills, 1f);
         profile.IncrementStatEnemy("Deer", 1f);
+        Assert.Equal(1f, AchievementRules.GetProgress(player.m_customData, "first_blood"));
         Assert.Equal(1f, AchievementRules.GetProgress(player.m_customData, "deer_slayer"));
         Assert.DoesNotContain("skills.ach.first_blood", HudDock.Tracked.Keys);
         Assert.False(AchievementRules.IsPinned(player.m_customData, "first_blood"));
@@ -30,6 +32,15 @@ public class AchievementTests
             AchievementTracker.Track(id, true);
         Assert.Equal(new[] { "long_walk", "stonemason", "deer_slayer" }, AchievementRules.GetPinnedIds(player.m_customData));
         Assert.DoesNotContain("skills.ach.timber", HudDock.Tracked.Keys);
+    }
+
+    [Fact]
+    public void MiningHitsAreStonemasonsNotTimbers()
+    {
+        Player player = Start.LocalPlayer();
+        new PlayerProfile().IncrementStat(PlayerStatType.MineHits, 1f);
+        Assert.Equal(0f, AchievementRules.GetProgress(player.m_customData, "timber"));
+        Assert.Equal(1f, AchievementRules.GetProgress(player.m_customData, "stonemason"));
     }
 
     [Fact]

@@ -165,6 +165,7 @@ public class PowerTests
         try
         {
             Assert.Equal(330f, asset.Clone().m_ttl, 3);
+            Assert.Equal(1f, ((SE_Stats)asset.Clone()).m_armorMultiplier);
             Assert.Equal(300f, asset.m_ttl);
         }
         finally { ZoneSystem.instance.m_globalKeys.Clear(); }
