@@ -125,6 +125,8 @@ namespace CyriBex.Skills
                             }
                         }
                     }
+                // The attuned guardian's row is wanted after the passives.
+                if (_on.Value && guardian != null && PassivePowers.IsAttuned(guardian)) PassiveHashes.Add(guardianHash);
                 // If the passives arrive in a different order than the existing rows, every row is
                 // dropped and recreated so the rows follow the effect order.
                 if (Keys.OutOfOrder(PassiveHashes)) { Clear(); Keys.Begin(); }
