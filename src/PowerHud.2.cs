@@ -126,7 +126,8 @@ namespace CyriBex.Skills
                         }
                     }
                 // The attuned guardian's row is wanted after the passives.
-                if (_on.Value && guardian != null && PassivePowers.IsAttuned(guardian)) PassiveHashes.Add(guardianHash);
+                bool attuned = _on.Value && guardian != null && PassivePowers.IsAttuned(guardian);
+                if (attuned) PassiveHashes.Add(guardianHash);
                 // If the passives arrive in a different order than the existing rows, every row is
                 // dropped and recreated so the rows follow the effect order.
                 if (Keys.OutOfOrder(PassiveHashes)) { Clear(); Keys.Begin(); }
@@ -141,7 +142,7 @@ namespace CyriBex.Skills
                             effects.RemoveAt(i);
                     }
                 // The guardian shows only when attuned, and always after the passives.
-                if (_on.Value && guardian != null && PassivePowers.IsAttuned(guardian))
+                if (attuned)
                     Set(guardian, true, cooldown);
             }
             Keys.End(HudEffectRows.Remove);

@@ -124,8 +124,8 @@ internal static class PowerHud {
                 }
             }
             // The attuned row, drawn last below, is wanted after the passives.
-            if (_on.Value && selected != null && PassivePowers.IsAttuned(selected))
-                PassiveHashes.Add(selectedHash);
+            bool attuned = _on.Value && selected != null && PassivePowers.IsAttuned(selected);
+            if (attuned) PassiveHashes.Add(selectedHash);
             // Suppose a wanted row exists but behind a later one, or a new row would have to sit
             // before existing ones. Then every row is removed and recreated in the current order.
             if (Keys.OutOfOrder(PassiveHashes)) {
@@ -147,7 +147,7 @@ internal static class PowerHud {
 
             // The selected power is excluded from the passive loop above, so it gets at most one
             // row, and only when it is attuned.
-            if (_on.Value && selected != null && PassivePowers.IsAttuned(selected))
+            if (attuned)
                 Set(selected, true, cooldown);
         }
         Keys.End(HudEffectRows.Remove);
