@@ -453,7 +453,7 @@ namespace CyriBex.Skills
         /// <summary>Seconds one credit charge takes to recover.</summary>
         public const float CreditSpacing = 60f;
 
-        public BossDeathLedger() : this(60f) { }
+        public BossDeathLedger() : this(CreditSpacing) { }
 
         /// <summary>Creates a ledger whose credit charges recover one per <paramref name="spacing" />
         /// seconds; zero or less disables spacing.</summary>

@@ -15,7 +15,7 @@ namespace CyriBex.Skills
         public BossId(long user, uint id) { User = user; Id = id; }
 
         public bool Equals(BossId other) { return User == other.User && Id == other.Id; }
-        public override bool Equals(object obj) { return obj is BossId && Equals((BossId)obj); }
+        public override bool Equals(object obj) { return obj is BossId other && Equals(other); }
         /// <summary>
         /// Unchecked lets the multiply overflow and the uint-to-int cast wrap.
         /// </summary>

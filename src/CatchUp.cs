@@ -313,7 +313,7 @@ namespace CyriBex.Skills
             if (float.IsNaN(level) || level < 1f) return best;
             // Example: best 15, level 15.99 floors to 15 and 15 is kept; level 16.0 gives 16;
             // anything floored above 100 gives 100.
-            int whole = (int)Math.Floor((double)level);
+            int whole = (int)Math.Floor(level);
             if (whole > MaxLevel) whole = MaxLevel;
             return whole <= best ? best : whole;
         }

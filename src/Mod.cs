@@ -108,7 +108,7 @@ namespace CyriBex.Skills
         /// </summary>
         public static float Requirement(float level)
         {
-            return (float)(Math.Pow(Math.Floor((double)(level + 1f)), 1.5) * 0.5 + 0.5);
+            return (float)(Math.Pow(Math.Floor(level + 1f), 1.5) * 0.5 + 0.5);
         }
         /// <summary>
         /// Total progress between two snapshots. For each level passed it adds what was still
@@ -425,10 +425,9 @@ namespace CyriBex.Skills
                 hit.GetTotalDamage() <= 0f) return;
             double now = Time.time;
             ZDOID actor = p.GetZDOID();
-            double previous; Strike old;
             // Timing counts only between consecutive hits by the same player on the same target. A
             // hit on anything else restarts the timing.
-            previous = Last.TryGetValue(actor, out old) && old.Target == view.GetZDO().m_uid ? old.Time : -1.0;
+            double previous = Last.TryGetValue(actor, out Strike old) && old.Target == view.GetZDO().m_uid ? old.Time : -1.0;
             hit.m_damage.Modify(ResourceStrikeRules.Multiplier(true, true, true, true, previous, now));
             // Keeps the table small by dropping everything once it passes 256 actors.
             if (Last.Count > 256) Last.Clear();

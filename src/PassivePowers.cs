@@ -91,9 +91,10 @@ public static class PassivePowers
     public static void Init(SettingsPage page)
     {
         _on = page.Toggle("passive_powers", "Passive Forsaken powers", true);
-        _range = page.Slider("passive_kill_range", "Kill credit range", 50f, 10f, 200f, 5f,
+        _range = page.Slider("passive_kill_range", "Kill credit range", PassivePowerRules.DefaultRange,
+            PassivePowerRules.MinRange, PassivePowerRules.MaxRange, 5f,
             SettingPolicy.ServerSynced, true);
-        _limit = page.Slider("attune_limit", "Attuned power limit", 3f, 0f, 9f, 1f,
+        _limit = page.Slider("attune_limit", "Attuned power limit", AttunementRules.DefaultLimit, 0f, 9f, 1f,
             SettingPolicy.ServerSynced, true);
         // Only the toggle and the limit trigger Refresh; range is read fresh in GrantDeath each
         // time.
@@ -223,7 +224,7 @@ public static class PassivePowers
             var revision = pkg.GetPos() < pkg.Size() ? pkg.ReadUShort() : -1;
             // With zero separation this is the same link check ReportDeath makes; a boss with no
             // linked power is not queued.
-            if (PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, 0, 50) == null)
+            if (PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, 0, PassivePowerRules.DefaultRange) == null)
                 return;
             // Reachability is judged now, from where the sender stands at report time, and travels
             // with the report into the ledger.
@@ -312,14 +313,14 @@ public static class PassivePowers
     /// </summary>
     static void WatchDestroyed()
     {
-        var dom = ZDOMan.instance;
-        if (ReferenceEquals(dom, _watched))
+        var manager = ZDOMan.instance;
+        if (ReferenceEquals(manager, _watched))
             return;
         if (_watched != null)
             _watched.m_onZDODestroyed -= OnZdoDestroyed;
-        _watched = dom;
-        if (dom != null)
-            dom.m_onZDODestroyed += OnZdoDestroyed;
+        _watched = manager;
+        if (manager != null)
+            manager.m_onZDODestroyed += OnZdoDestroyed;
     }
 
     /// Destroy-side evidence for a reported boss death.
@@ -448,7 +449,7 @@ public static class PassivePowers
         // Squared distance, passed as it is to EarnedKey along with the range setting (50 when
         // unset).
         var separation = (player.transform.position - position).sqrMagnitude;
-        var key = PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, separation, _range == null ? 50f : _range.Value);
+        var key = PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, separation, _range == null ? PassivePowerRules.DefaultRange : _range.Value);
         if (key == null)
             return;
         var power = PowerMasteryRules.Power(BossDiscovery.Links(), prefab, bossKey);
@@ -479,7 +480,7 @@ public static class PassivePowers
     /// as it is.
     /// </summary>
     internal static int? AttuneLimit => (_limit?.Pending ?? false)
-        ? null : AttunementRules.Limit(_limit == null ? 3f : _limit.Value);
+        ? null : AttunementRules.Limit(_limit == null ? AttunementRules.DefaultLimit : _limit.Value);
 
     /// <summary>
     /// Powers unlocked by the player's unique keys; a null player passes null keys.
@@ -987,18 +988,18 @@ public static class PassivePowers
         /// Only a boss with a defeat key, seen from the client that owns its ZNetView, sends a
         /// report.
         /// </summary>
-        static void ReportDeath(Character __instance)
+        static void ReportDeath(Character character)
         {
-            if (!__instance.m_boss || string.IsNullOrEmpty(__instance.m_defeatSetGlobalKey))
+            if (!character.m_boss || string.IsNullOrEmpty(character.m_defeatSetGlobalKey))
                 return;
-            var view = __instance.GetComponent<ZNetView>();
+            var view = character.GetComponent<ZNetView>();
             if (view == null || !view.IsValid() || !view.IsOwner())
                 return;
-            var prefab = Utils.GetPrefabName(__instance.gameObject);
-            var bossKey = __instance.m_defeatSetGlobalKey;
-            var position = __instance.transform.position;
+            var prefab = Utils.GetPrefabName(character.gameObject);
+            var bossKey = character.m_defeatSetGlobalKey;
+            var position = character.transform.position;
             // A boss no power is linked to is not reported.
-            if (PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, 0, 50) == null)
+            if (PassivePowerRules.EarnedKey(BossDiscovery.Links(), prefab, bossKey, 0, PassivePowerRules.DefaultRange) == null)
                 return;
             // The network may have started since the last registration.
             PassivePowers.RegisterRpc();

@@ -17,14 +17,14 @@ namespace CyriBex.Skills {
 internal static class PowerMasteryAdapters {
 
     public static void Init() {
-        Stat[] licensees = {
+        Stat[] shareStats = {
             Stat.RunStamina, Stat.JumpStamina, Stat.SwimStamina, Stat.SneakStamina,
             Stat.AttackStamina, Stat.Stagger, Stat.CarryWeight, Stat.AttackDamage,
             Stat.FallDamage, Stat.FireResist, Stat.FrostResist,
             Stat.LightningResist, Stat.PoisonResist,
         };
-        for (int i = 0; i < licensees.Length; i++) {
-            Stat stat = licensees[i];
+        for (int i = 0; i < shareStats.Length; i++) {
+            Stat stat = shareStats[i];
             // Copying into stat gives each lambda its own value instead of the shared loop index.
             StatSources.Register(stat, StatSource.World, (player) => PassivePowers.Share(stat, player));
         }

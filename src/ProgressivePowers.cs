@@ -146,7 +146,7 @@ namespace CyriBex.Skills
             if (copy == null || extra <= 0 || _effect == null || _duration == null || _fields == null) return;
             // One growth factor for every stat field and the damage modifiers; duration uses its
             // own slider.
-            float effectick = ProgressRules.Growth(extra, _effect.Value);
+            float growth = ProgressRules.Growth(extra, _effect.Value);
             copy.m_ttl = ProgressRules.Scale(ScaleKind.Amount, copy.m_ttl,
                 ProgressRules.Growth(extra, _duration.Value));
             var stats = copy as SE_Stats;
@@ -156,9 +156,9 @@ namespace CyriBex.Skills
             {
                 // Add admits only float fields, so this unboxing cast holds.
                 float v = (float)f.Info.GetValue(stats);
-                f.Info.SetValue(stats, ProgressRules.Scale(f.Kind, v, effectick));
+                f.Info.SetValue(stats, ProgressRules.Scale(f.Kind, v, growth));
             }
-            stats.m_percentigeDamageModifiers.Modify(effectick);
+            stats.m_percentigeDamageModifiers.Modify(growth);
         }
 
         static List<Field> BuildFields()

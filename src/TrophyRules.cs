@@ -62,16 +62,16 @@ namespace CyriBex.Skills
             {
                 // A missing trophy shows no creatures or chance, only the note and at most the
                 // biome list.
-                var out1 = new List<string> { Lang.T("skills.not_collected", "Not collected") };
+                var missing = new List<string> { Lang.T("skills.not_collected", "Not collected") };
                 // Only sources already seen name their biomes.
                 var biomes = list.Where(s => s.Seen).SelectMany(s => s.Biomes ?? new string[0])
                     .Where(b => !string.IsNullOrEmpty(b)).Distinct(StringComparer.Ordinal).ToList();
                 // One to three distinct biomes are named; four or more name none.
                 if (biomes.Count > 0 && biomes.Count <= TrophyRules.MaxBiomes)
                 {
-                    out1.Add(string.Join(", ", biomes.ToArray()));
+                    missing.Add(string.Join(", ", biomes.ToArray()));
                 }
-                return out1.ToArray();
+                return missing.ToArray();
             }
 
             // A collected trophy's source line always includes the chance and ends with

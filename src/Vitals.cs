@@ -688,7 +688,7 @@ namespace CyriBex.Skills
             // Both the short form and the general form of loading the constant 3 are counted.
             return instruction.opcode == OpCodes.Ldc_I4_3 ||
                 (instruction.opcode == OpCodes.Ldc_I4 &&
-                    instruction.operand is int && (int)instruction.operand == 3);
+                    instruction.operand is int value && value == 3);
         }
 
         static class BodyPatches
