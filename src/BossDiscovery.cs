@@ -317,7 +317,7 @@ namespace CyriBex.Skills
         }
 
         /// <summary>The loaded boss and stand facts, for clients that name a holder's boss locally.</summary>
-        public static System.Collections.Generic.IList<BossLink> Links()
+        public static IList<BossLink> Links()
         {
             Scan();
             // Each rescan builds a new list, so a wrapper handed out earlier keeps the previous
@@ -329,7 +329,7 @@ namespace CyriBex.Skills
         /// Defeated count, falling back to the fixed keys only when discovery found nothing.
         /// Counts powers rather than keys.
         /// </summary>
-        public static int Defeated(System.Collections.Generic.IEnumerable<string> globalKeys)
+        public static int Defeated(IEnumerable<string> globalKeys)
         {
             // Discovered links count by power. The fixed count is used only when ProgressRules
             // treats the discovered keys as a fallback.

@@ -463,8 +463,8 @@ public static class PassivePowers
             if (!PowerMasteryRules.RecordDeath(player.m_customData, power, receipt, already))
                 return;
         }
-        else if (!already && !player.m_customData.ContainsKey("mw.ski.kills." + power))
-            player.m_customData["mw.ski.kills." + power] = "0";
+        else if (!already && !player.m_customData.ContainsKey(PowerMasteryRules.KillPrefix + power))
+            player.m_customData[PowerMasteryRules.KillPrefix + power] = "0";
         PowerTooltip.Invalidate();
         if (!player.HaveUniqueKey(key))
         {

@@ -107,8 +107,8 @@ public static class PowerAdminRules {
             result.Add(PassivePowerRules.FightKey(link.Key));
             // Only a power that is not unlocked and has no counter yet gets a "0" kill entry;
             // existing counts are never overwritten.
-            if (!unlocked.Contains(link.Power) && !data.ContainsKey("mw.ski.kills." + link.Power))
-                data["mw.ski.kills." + link.Power] = "0";
+            if (!unlocked.Contains(link.Power) && !data.ContainsKey(PowerMasteryRules.KillPrefix + link.Power))
+                data[PowerMasteryRules.KillPrefix + link.Power] = "0";
         }
         return new List<string>(result);
     }
@@ -153,11 +153,11 @@ public static class PowerAdminRules {
         foreach (string key in new List<string>(data.Keys)) {
             // The counter is read before the same key is removed below, so a power known only from
             // custom data is still reset.
-            if (key.StartsWith("mw.ski.kills.", StringComparison.Ordinal))
-                powers.Add(key.Substring("mw.ski.kills.".Length));
+            if (key.StartsWith(PowerMasteryRules.KillPrefix, StringComparison.Ordinal))
+                powers.Add(key.Substring(PowerMasteryRules.KillPrefix.Length));
             if (key.StartsWith("mw.ski.", StringComparison.Ordinal)) data.Remove(key);
         }
-        foreach (string power in powers) data["mw.ski.kills." + power] = "0";
+        foreach (string power in powers) data[PowerMasteryRules.KillPrefix + power] = "0";
         return result;
     }
 }

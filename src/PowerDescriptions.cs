@@ -21,8 +21,8 @@ namespace CyriBex.Skills
         Func<string> _power;
         // Full custom line set, for screens whose text is composed (the Bog Witch hex shop).
         Func<string[]> _lines;
-        UnityEngine.UI.Graphic _nativeIcon;
-        UnityEngine.UI.Graphic _nativeName;
+        Graphic _nativeIcon;
+        Graphic _nativeName;
         bool _iconRaycasts, _nameRaycasts;
         bool _selectionOnly;
         Func<StatusEffect> _effect;

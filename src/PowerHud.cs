@@ -183,7 +183,6 @@ internal static class PowerHud {
             };
             Names[hash] = cached;
         }
-        string name = cached.Text;
         // The ready label is built once and kept until Language clears it.
         _ready = _ready == null ? (Localization.instance == null
             ? Lang.T("skills.ready", "Ready") : Localization.instance.Localize("$hud_ready")) : _ready;
@@ -193,7 +192,7 @@ internal static class PowerHud {
         string time = PowerPresentationRules.RowTime(selected, cooldown, _ready,
             (t) => StatusEffect.GetTimeString(t));
         string key = Keys.Touch(hash);
-        HudEffectRows.Set(key, name, effect.m_icon, time,
+        HudEffectRows.Set(key, cached.Text, effect.m_icon, time,
             ready ? HudEffectTone.Ready : HudEffectTone.Cooling,
             selected);
         HudEffectRows.SetDetail(key, cached.Totals);

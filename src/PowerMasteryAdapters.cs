@@ -173,7 +173,7 @@ internal static class PowerMasteryAdapters {
             if (added <= 0f) return;
             var damages = hitData.m_damage;
             // m_damage and m_nonPlayer are saved first, Modify(1+added) scales the set, and the
-            // two are then overwrittenk with the saved values times the flat bonus. For example,
+            // two are then overwritten with the saved values times the flat bonus. For example,
             // with added 0.1 and a bonus of 0.05, slash 100 becomes 110 and m_damage 100 becomes
             // 105.
             float flat = 1f + PassivePowers.Bonus(MasteryStat.Damage);

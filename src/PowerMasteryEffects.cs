@@ -71,11 +71,11 @@ namespace CyriBex.Skills
 
         public void Apply(StatusEffect asset, int level, float strength, bool useRunningBaseline)
         {
-            var player = asset as SE_Stats;
+            var assetStats = asset as SE_Stats;
             // Runs before the null checks, so shares are updated even when either side is not an
             // SE_Stats; a non-SE_Stats asset contributes zero baselines.
-            RecordShares(asset.name, player, level, strength, useRunningBaseline);
-            if (_stats == null || player == null)
+            RecordShares(asset.name, assetStats, level, strength, useRunningBaseline);
+            if (_stats == null || assetStats == null)
             {
                 return;
             }
@@ -89,7 +89,7 @@ namespace CyriBex.Skills
                 {
                     continue;
                 }
-                float value = useRunningBaseline ? _before[i] : (float)field.Info.GetValue(player);
+                float value = useRunningBaseline ? _before[i] : (float)field.Info.GetValue(assetStats);
                 if (field.Stat != null)
                 {
                     value = EffectValue(asset.name, level, strength, field.Stat.Value, value, useRunningBaseline);
@@ -104,8 +104,8 @@ namespace CyriBex.Skills
 
             // The asset's list is copied into a new list, so the removals below leave the asset's
             // own list unchanged.
-            _stats.m_percentigeDamageModifiers = player.m_percentigeDamageModifiers;
-            _stats.m_mods = player.m_mods == null ? new List<HitData.DamageModPair>() : new List<HitData.DamageModPair>(player.m_mods);
+            _stats.m_percentigeDamageModifiers = assetStats.m_percentigeDamageModifiers;
+            _stats.m_mods = assetStats.m_mods == null ? new List<HitData.DamageModPair>() : new List<HitData.DamageModPair>(assetStats.m_mods);
             _climateFrost?.Clear();
             foreach (HitData.DamageModPair pair in _stats.m_mods)
             {

@@ -127,9 +127,8 @@ namespace CyriBex.Skills
         {
             if (stat == MasteryStat.AllRegen) return new[] { MasteryStat.StaminaRegen, MasteryStat.HealthRegen, MasteryStat.EitrRegen };
             if (stat == MasteryStat.IceSpeed) return new[] { MasteryStat.Speed };
-            using (IEnumerator<KeyValuePair<MasteryStat, string>> fields = ((IEnumerable<KeyValuePair<MasteryStat, string>>)FieldMap).GetEnumerator())
-                while (fields.MoveNext())
-                    if (fields.Current.Key == stat) return new[] { stat };
+            foreach (KeyValuePair<MasteryStat, string> field in FieldMap)
+                if (field.Key == stat) return new[] { stat };
             return new MasteryStat[0];
         }
 
@@ -140,9 +139,8 @@ namespace CyriBex.Skills
         public static List<MasteryStat> Unbound(Func<string, bool> bound)
         {
             var unbound = new List<MasteryStat>();
-            using (IEnumerator<KeyValuePair<MasteryStat, string>> fields = ((IEnumerable<KeyValuePair<MasteryStat, string>>)FieldMap).GetEnumerator())
-                while (fields.MoveNext())
-                    if (bound == null || !bound(fields.Current.Value)) unbound.Add(fields.Current.Key);
+            foreach (KeyValuePair<MasteryStat, string> field in FieldMap)
+                if (bound == null || !bound(field.Value)) unbound.Add(field.Key);
             return unbound;
         }
 
@@ -168,7 +166,7 @@ namespace CyriBex.Skills
         {
             var missing = new List<MasteryStat>();
             if (unbound == null || unbound.Count == 0) return missing;
-            foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+            foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
                 if (Total(power, level, stat, strength) != 0f && Components(stat).Length != 0 && !ReadBack(stat, unbound)) missing.Add(stat);
             return missing;
         }
@@ -181,7 +179,7 @@ namespace CyriBex.Skills
         public static string DescribeUnverified(string power, int level, float strength = 100f, ICollection<MasteryStat> unbound = null)
         {
             var rows = new List<string>();
-            foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+            foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
                 if (Total(power, level, stat, strength) != 0f && !ReadBack(stat, unbound)) rows.Add(stat.ToString());
             return "[" + string.Join(" ", rows.ToArray()) + "]";
         }
@@ -193,7 +191,7 @@ namespace CyriBex.Skills
         public static string Describe(string power, int level, float strength = 100f)
         {
             var rows = new List<string>();
-            foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+            foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
             {
                 float value = Total(power, level, stat, strength);
                 if (value != 0f) rows.Add(stat + "=" + value.ToString("0.##", CultureInfo.InvariantCulture));
@@ -216,7 +214,7 @@ namespace CyriBex.Skills
         public static bool TrySetKills(IDictionary<string, string> data, string power, string text, out string stored)
         {
             stored = null;
-            if (data == null || string.IsNullOrEmpty(power) || power.StartsWith("GP_", StringComparison.Ordinal) == false || string.IsNullOrEmpty(text)) return false;
+            if (data == null || string.IsNullOrEmpty(power) || !power.StartsWith("GP_", StringComparison.Ordinal) || string.IsNullOrEmpty(text)) return false;
             if (text == "clear") { data.Remove(KillPrefix + power); return true; }
             int number; if (!int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out number)) return false;
             stored = Math.Min(MaxKills, number).ToString(CultureInfo.InvariantCulture); data[KillPrefix + power] = stored; return true;
@@ -239,7 +237,7 @@ namespace CyriBex.Skills
         /// </summary>
         public static int RecordKill(IDictionary<string, string> data, string power, bool grandfathered)
         {
-            if (data == null || string.IsNullOrEmpty(power) || power.StartsWith("GP_", StringComparison.Ordinal) == false) return 0;
+            if (data == null || string.IsNullOrEmpty(power) || !power.StartsWith("GP_", StringComparison.Ordinal)) return 0;
             int next = Math.Min(MaxKills, Kills(data, power, grandfathered) + 1);
             data[KillPrefix + power] = next.ToString(CultureInfo.InvariantCulture); return next;
         }
@@ -250,7 +248,7 @@ namespace CyriBex.Skills
             // Receipts must be 1 to 128 characters long. Only the last receipt per power is kept,
             // so receipts A, B, A count three kills; the receipt is stored after the kill is
             // counted.
-            if (data == null || string.IsNullOrEmpty(power) || power.StartsWith("GP_", StringComparison.Ordinal) == false || string.IsNullOrEmpty(receipt) || receipt.Length > 128) return false;
+            if (data == null || string.IsNullOrEmpty(power) || !power.StartsWith("GP_", StringComparison.Ordinal) || string.IsNullOrEmpty(receipt) || receipt.Length > 128) return false;
             string previous; if (data.TryGetValue(ReceiptPrefix + power, out previous) && previous == receipt)
             { return false; }
             RecordKill(data, power, grandfathered); data[ReceiptPrefix + power] = receipt; return true;

@@ -131,7 +131,7 @@ namespace CyriBex.Skills
         /// </summary>
         public static string Next(string power, int level, float strength = 100f, Func<Stat, float> nativeResistance = null)
         {
-            if (level >= 7) return Lang.T("skills.mastered", "Mastered");
+            if (level >= PowerMasteryRules.MaxLevel) return Lang.T("skills.mastered", "Mastered");
             if (level <= 0) return Lang.T("skills.next_vanilla_power", "Next: vanilla power");
             List<string> parts = new List<string>();
             foreach (MasteryEntry entry in PowerMasteryRules.Entries(power, level + 1))
@@ -230,7 +230,7 @@ namespace CyriBex.Skills
         public static string RowName(string name, int level, string totals)
         {
             string result = name ?? "";
-            if (level >= 1 && level <= 7) result += " " + Roman(level);
+            if (level >= 1 && level <= PowerMasteryRules.MaxLevel) result += " " + Roman(level);
             return string.IsNullOrEmpty(totals) ? result : result + ": " + totals;
         }
 
@@ -290,8 +290,8 @@ namespace CyriBex.Skills
             {
                 Boss(power),
                 available ? enabled ? earned ? Lang.T("skills.earned", "Earned") : Lang.T("skills.not_earned", "Not earned") : Lang.T("skills.off", "Off") : Lang.T("skills.unavailable", "Unavailable"),
-                "Kills " + Math.Max(0, Math.Min(1000000, kills)).ToString(CultureInfo.InvariantCulture),
-                "Level " + level + " / " + 7
+                "Kills " + Math.Max(0, Math.Min(PowerMasteryRules.MaxKills, kills)).ToString(CultureInfo.InvariantCulture),
+                "Level " + level + " / " + PowerMasteryRules.MaxLevel
             };
             string totals = Totals(power, level, strength, nativeResistance);
             if (totals.Length > 0) lines.Add(totals);

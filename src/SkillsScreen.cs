@@ -783,7 +783,7 @@ public static class SkillsScreen
             {
                 var level = PassivePowers.Level(player, entry.Id);
                 var wearable = PassivePowers.Available(entry.Id);
-                entry.Row.Meta = Lang.T("skills.mastery_level", "Mastery {0} / {1}", level, 7);
+                entry.Row.Meta = Lang.T("skills.mastery_level", "Mastery {0} / {1}", level, PowerMasteryRules.MaxLevel);
                 // The power counts as cooling when the running guardian effect's name equals the
                 // power id.
                 var cooling = runningPower != null && runningPower.name == entry.Id;
