@@ -198,10 +198,9 @@ namespace CyriBex.Skills
                 // rather than sorted in.
                 if (ShownPins.Contains(id)) continue;
 
-                string captured = id;
                 // The row gets a function rather than text, so GoalLine reads current progress
                 // each time it is called.
-                HudDock.Track(GoalKey(captured), () => GoalLine(captured));
+                HudDock.Track(GoalKey(id), () => GoalLine(id));
                 ShownPins.Add(id);
             }
 
@@ -210,7 +209,7 @@ namespace CyriBex.Skills
             _done = completedLine;
             // A later completion within the four seconds replaces the text and restarts the clock;
             // unscaled time keeps counting while the game's time scale is changed or zero.
-            _doneUntil = Time.unscaledTime + 4f;
+            _doneUntil = Time.unscaledTime + AchievementRules.CompletionHold;
             // Stops a second dock entry under DoneKey when another goal finishes while the row
             // exists.
             if (_doneRow) return;

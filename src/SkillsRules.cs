@@ -75,7 +75,7 @@ public static class SkillsLayoutRules
     {
         // Panel height less 90, floored at 240: a 400-pixel panel gives 310 and a 300-pixel panel
         // gives 240.
-        return System.Math.Max(240, panelHeight - ProgressColumnWidth);
+        return Math.Max(240, panelHeight - ProgressColumnWidth);
     }
 
     /// Achievement rows fill the space the fixed controls above them do not
@@ -85,7 +85,7 @@ public static class SkillsLayoutRules
     {
         // 218 pixels go to the controls above the list; a 400-pixel body leaves 182, and any body
         // under 318 gets the 100-pixel floor.
-        return System.Math.Max(100, bodyHeight - 218);
+        return Math.Max(100, bodyHeight - 218);
     }
 
     /// English display names for every achievement category. The stored
@@ -130,7 +130,7 @@ public static class SkillsLayoutRules
     /// They compose by intersection: an achievement shows only when both
     /// agree. With no category chosen only the tab filter applies.
     public static List<AchievementState> Achievements(
-        System.Collections.Generic.IDictionary<string, string> data,
+        IDictionary<string, string> data,
         AchievementTab filter,
         string category)
     {

@@ -139,15 +139,14 @@ public static class SkillsScreen
         // the rest show the enum name.
         foreach (var tab in Enum.GetValues(typeof(AchievementTab)).Cast<AchievementTab>())
         {
-            var chosen = tab;
             FilterChips[tab] = Kit.Chip(filters,
                 tab == AchievementTab.Active
                     ? Lang.T("skills.in_progress", "In progress") : tab.ToString(),
-                () => { _filter = chosen; RefreshAchievements(filterChanged: true); });
+                () => { _filter = tab; RefreshAchievements(filterChanged: true); });
         }
 
         var columns = Row(_achievementsBody, "Categories");
-        var grids = new KitList[2];
+        var grids = new KitList[SkillsLayoutRules.CategoryColumns];
         for (var column = 0; column < grids.Length; column++)
         {
             grids[column] = Kit.List(columns, SkillsLayoutRules.CategoryGridHeight(
@@ -175,8 +174,9 @@ public static class SkillsScreen
             barRect.anchorMin = Vector2.zero;
             barRect.anchorMax = new Vector2(1, 0);
             barRect.pivot = new Vector2(0.5f, 0);
-            barRect.offsetMin = new Vector2(10, 3);
-            barRect.offsetMax = new Vector2(-10, 6);
+            barRect.offsetMin = new Vector2(SkillsLayoutRules.CategoryBarInset, SkillsLayoutRules.CategoryBarBottom);
+            barRect.offsetMax = new Vector2(-SkillsLayoutRules.CategoryBarInset,
+                SkillsLayoutRules.CategoryBarBottom + SkillsLayoutRules.CategoryBarHeight);
             CategoryTiles[category] = new CategoryTile { Row = row, Progress = bar };
         }
 
@@ -331,7 +331,6 @@ public static class SkillsScreen
             list.AddGroup(group.Key, group.Count());
             foreach (var state in group)
             {
-                var entry = state;
                 var row = list.AddRow(state.Def.Shown);
                 row.Hairline = true;
                 row.Meta = state.Done ? Lang.T("skills.done", "Done") : state.FormattedProgress;
@@ -339,7 +338,7 @@ public static class SkillsScreen
                 var bar = Kit.Progress(row.Slot);
                 bar.Accent = false;
                 bar.Set(state.Fraction);
-                Width(bar.gameObject, 90);
+                Width(bar.gameObject, SkillsLayoutRules.ProgressColumnWidth);
 
                 // A finished achievement has nothing left to track, so it gets an empty slot
                 // of the toggle's width, which keeps the bars of done and open rows lined up.
@@ -350,13 +349,13 @@ public static class SkillsScreen
                     gap.transform.SetParent(row.Slot, false);
                     // 92 matches the track toggle's width, so the bars of done and open rows line
                     // up.
-                    Width(gap, 92);
+                    Width(gap, SkillsLayoutRules.TrackColumnWidth);
                 }
                 else
                 {
                     track = Kit.Toggle(row.Slot, Lang.T("skills.track", "Track"), state.Pinned,
-                        on => AchievementTracker.Track(entry.Def.Id, on));
-                    Width(track.gameObject, 92);
+                        on => AchievementTracker.Track(state.Def.Id, on));
+                    Width(track.gameObject, SkillsLayoutRules.TrackColumnWidth);
                     track.interactable = Player.m_localPlayer != null;
                     // Only interactable toggles join ToggleOrder, so focus is never restored onto
                     // a disabled one.
@@ -488,7 +487,7 @@ public static class SkillsScreen
         _textsList = Kit.List(row, BodyHeight(body) - 70);
         _textsList.Bare = true;
         // The list has a fixed width and the detail column takes the rest of the row.
-        Width(_textsList.gameObject, 262);
+        Width(_textsList.gameObject, SkillsLayoutRules.TextListWidth);
         _textDetail = Kit.List(row, BodyHeight(body) - 70);
         _textDetail.Bare = true;
         PopulateTexts();
@@ -537,11 +536,10 @@ public static class SkillsScreen
             _textsList.AddGroup(TextRules.Group(group.Key), group.Count());
             foreach (var text in group)
             {
-                var entry = text;
                 var item = _textsList.AddRow(text.Title);
                 item.Selected = text.Id == _selectedText;
                 item.Hairline = true;
-                item.OnClick = () => SelectText(entry.Id);
+                item.OnClick = () => SelectText(text.Id);
                 TextRows[text.Id] = item;
             }
         }
@@ -645,10 +643,9 @@ public static class SkillsScreen
         var filters = Row(_trophyBody, "Trophy filters");
         foreach (var filter in Enum.GetValues(typeof(TrophyFilter)).Cast<TrophyFilter>())
         {
-            var chosen = filter;
             var chip = Kit.Chip(filters, filter.ToString(), () =>
             {
-                _trophyFilter = chosen;
+                _trophyFilter = filter;
                 PopulateTrophies();
                 if (_trophySearch != null) _trophySearch.Recount();
             });
@@ -708,12 +705,11 @@ public static class SkillsScreen
             var powers = BossDiscovery.Links().Select(l => l.Power)
                 .Where(p => !string.IsNullOrEmpty(p)).Distinct()
                 .OrderBy(p => p, StringComparer.Ordinal);
-            foreach (var power in powers)
+            foreach (var id in powers)
             {
                 // Powers are checked by power alone, with no defeat key, so a power shows only
                 // once its boss is known.
-                if (!BossKnown(null, power)) continue;
-                var id = power;
+                if (!BossKnown(null, id)) continue;
                 var row = list.AddRow(PowerPresentationRules.Boss(id));
                 row.Hairline = true;
 
@@ -729,7 +725,7 @@ public static class SkillsScreen
 
                 var bar = Kit.Progress(row.Slot);
                 bar.Accent = false;
-                Width(bar.gameObject, 90);
+                Width(bar.gameObject, SkillsLayoutRules.ProgressColumnWidth);
 
                 var attune = Kit.Toggle(row.Slot, Lang.T("skills.attune", "Attune"), false,
                     on =>
@@ -790,9 +786,9 @@ public static class SkillsScreen
                 entry.Row.SetSub(PowerPresentationRules.PowerLine(wearable, earned.Contains(entry.Id),
                     active.Contains(entry.Id), cooling, remaining, "Ready",
                     t => Math.Ceiling(t).ToString(CultureInfo.InvariantCulture) + " s"));
-                // The 7f keeps this a float division. Level 3 gives about 0.43, where integer
+                // The cast keeps this a float division. Level 3 gives about 0.43, where integer
                 // division would give 0.
-                entry.Progress.Set(level / 7f);
+                entry.Progress.Set((float)level / PowerMasteryRules.MaxLevel);
                 // The toggle can be used only with a player, an earned power and an available one.
                 // Its value is set without notify so the refresh never calls Attune.
                 entry.Toggle.interactable = player != null && earned.Contains(entry.Id) && wearable;
@@ -1027,11 +1023,10 @@ public static class SkillsScreen
         var targets = TrophyRules.CompendiumTargets(pairs);
         foreach (var target in targets)
         {
-            var creature = target.Key;
             // A single target gets a plain "Compendium" label. With several, each button carries
             // its creature's name so they can be told apart.
             var button = Kit.Button(row.transform, targets.Count == 1 ? "Compendium" : target.Value,
-                () => _openCreature?.Invoke(null, new object[] { creature }));
+                () => _openCreature?.Invoke(null, new object[] { target.Key }));
             button.Compact = true;
             button.Fit = true;
             button.Glyph = "book";
@@ -1046,10 +1041,10 @@ public static class SkillsScreen
         var sources = new List<TrophySource>();
         foreach (var prefab in trophy.Creatures)
         {
-            var heart = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(prefab);
+            var prefabObject = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(prefab);
             // Without a Character component, the prefab name stands in as the creature name.
-            var creature = heart?.GetComponent<Character>()?.m_name ?? prefab;
-            var drop = heart?.GetComponent<CharacterDrop>()?.m_drops
+            var creature = prefabObject?.GetComponent<Character>()?.m_name ?? prefab;
+            var drop = prefabObject?.GetComponent<CharacterDrop>()?.m_drops
                 ?.Find(d => d?.m_prefab != null && d.m_prefab.name == trophy.Entry.Id);
             sources.Add(new TrophySource
             {
