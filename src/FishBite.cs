@@ -67,16 +67,16 @@ namespace CyriBex.Skills
         ///  reach of the fish and has a chance of taking it.</summary>
         private static bool FloatInReach(Fish fish)
         {
-            // chance is passed by ref to FloatReach.BaitChance; only a return value above zero
-            // decides here.
-            bool chance = false;
+            // correctBait is passed by ref to FloatReach.BaitChance; only a return value above
+            // zero decides here.
+            bool correctBait = false;
             foreach (FishingFloat flo in FishingFloat.GetAllInstances())
             {
                 // The float the fish last failed on is never counted.
                 if (flo == null || ReferenceEquals(flo, fish.m_failedBait)) continue;
                 if (!FloatReach.InReach(fish, flo)) continue;
                 // The first float in reach with a positive chance ends the search.
-                if (FloatReach.BaitChance(fish, flo, ref chance) > 0f) return true;
+                if (FloatReach.BaitChance(fish, flo, ref correctBait) > 0f) return true;
             }
             return false;
         }

@@ -38,7 +38,8 @@ namespace CyriBex.Skills
         private static int _moduleRevision, _serverValues;
         private static bool _syncPending;
         private static ConfigFile _config;
-        private static float _healthGame, _staminaGame, _healthDeclared = 25f, _staminaDeclared = 75f;
+        private static float _healthGame, _staminaGame, _healthDeclared = VitalRules.BaseHealth,
+            _staminaDeclared = VitalRules.BaseStamina;
         private static bool _healthKnown, _staminaKnown, _baselineFailed;
         /// <summary>
         /// A ConditionalWeakTable does not keep a Player alive and cannot be enumerated on .NET
@@ -61,32 +62,51 @@ namespace CyriBex.Skills
             _config = config;
             // The remembered game values are read before the sliders are built, so their defaults
             // match the last known game base rather than 25 and 75.
-            string config_ledger = VitalBaseline.Read(config);
-            _healthDeclared = VitalRules.Declared(config_ledger, "base_health", 25f);
-            _staminaDeclared = VitalRules.Declared(config_ledger, "base_stamina", 75f);
+            string stamp = VitalBaseline.Read(config);
+            _healthDeclared = VitalRules.Declared(stamp, "base_health", VitalRules.BaseHealth);
+            _staminaDeclared = VitalRules.Declared(stamp, "base_stamina", VitalRules.BaseStamina);
 
             page.Fold("Vitals");
-            _regen = Watch(page.Slider("stamina_regen", "Stamina regen", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _delay = Watch(page.Slider("stamina_delay", "Regen delay", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _eitr = Watch(page.Slider("eitr_regen", "Eitr regen", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _run = Watch(page.Slider("run_stamina", "Run stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _jump = Watch(page.Slider("jump_stamina", "Jump stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _dodge = Watch(page.Slider("dodge_stamina", "Dodge stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _swim = Watch(page.Slider("swim_stamina", "Swim stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _sneak = Watch(page.Slider("sneak_stamina", "Sneak stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _block = Watch(page.Slider("block_stamina", "Block stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _health = Watch(page.Slider("base_health", "Base health", _healthDeclared, 1f, 200f, 1f, SettingPolicy.Synced, true));
-            _stamina = Watch(page.Slider("base_stamina", "Base stamina", _staminaDeclared, 1f, 300f, 1f, SettingPolicy.Synced, true));
-            _attack = Watch(page.Slider("attack_stamina", "Attack stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _tool = Watch(page.Slider("tool_stamina", "Tool stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _foodHealth = Watch(page.Slider("food_health", "Food health", 1f, 0.05f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _foodStamina = Watch(page.Slider("food_stamina", "Food stamina", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _foodEitr = Watch(page.Slider("food_eitr", "Food eitr", 1f, 0f, 3f, 0.05f, SettingPolicy.Synced, true));
-            _foodTime = Watch(page.Slider("food_duration", "Food duration", 1f, 0.05f, 3f, 0.05f, SettingPolicy.Synced, true));
+            _regen = Watch(page.Slider("stamina_regen", "Stamina regen", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _delay = Watch(page.Slider("stamina_delay", "Regen delay", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _eitr = Watch(page.Slider("eitr_regen", "Eitr regen", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _run = Watch(page.Slider("run_stamina", "Run stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _jump = Watch(page.Slider("jump_stamina", "Jump stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _dodge = Watch(page.Slider("dodge_stamina", "Dodge stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _swim = Watch(page.Slider("swim_stamina", "Swim stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _sneak = Watch(page.Slider("sneak_stamina", "Sneak stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _block = Watch(page.Slider("block_stamina", "Block stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _health = Watch(page.Slider("base_health", "Base health", _healthDeclared, VitalRules.HealthMin,
+                VitalRules.HealthMax, VitalRules.StatStep, SettingPolicy.Synced, true));
+            _stamina = Watch(page.Slider("base_stamina", "Base stamina", _staminaDeclared, VitalRules.StaminaMin,
+                VitalRules.StaminaMax, VitalRules.StatStep, SettingPolicy.Synced, true));
+            _attack = Watch(page.Slider("attack_stamina", "Attack stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _tool = Watch(page.Slider("tool_stamina", "Tool stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _foodHealth = Watch(page.Slider("food_health", "Food health", VitalRules.One, VitalRules.FoodMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _foodStamina = Watch(page.Slider("food_stamina", "Food stamina", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _foodEitr = Watch(page.Slider("food_eitr", "Food eitr", VitalRules.One, VitalRules.RateMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _foodTime = Watch(page.Slider("food_duration", "Food duration", VitalRules.One, VitalRules.FoodMin,
+                VitalRules.RateMax, VitalRules.RateStep, SettingPolicy.Synced, true));
             // The defaults of 0.5 for eat-again and 3 for slots match the neutral values checked
             // in Sync. At these defaults, those hooks stay off.
-            _eat = Watch(page.Slider("food_eat_again", "Eat again", 0.5f, 0f, 1f, 0.05f, SettingPolicy.Synced, true));
-            _slots = Watch(page.Slider("food_slots", "Food slots", 3f, 1f, 5f, 1f, SettingPolicy.Synced, true));
+            _eat = Watch(page.Slider("food_eat_again", "Eat again", VitalRules.EatAgain, VitalRules.EatMin,
+                VitalRules.EatMax, VitalRules.RateStep, SettingPolicy.Synced, true));
+            _slots = Watch(page.Slider("food_slots", "Food slots", VitalRules.FoodSlots, VitalRules.SlotMin,
+                VitalRules.SlotMax, 1f, SettingPolicy.Synced, true));
             page.Fold(null);
 
             _body = new Harmony(BodyId); LedgerTrack.Patch(_body, "skills vitals body");
@@ -133,8 +153,8 @@ namespace CyriBex.Skills
                     _delay = _regen = _slots = _eat = _foodTime = _foodEitr = _foodStamina =
                     _foodHealth = _tool = _attack = null;
                 _config = null;
-                _healthDeclared = 25f;
-                _staminaDeclared = 75f;
+                _healthDeclared = VitalRules.BaseHealth;
+                _staminaDeclared = VitalRules.BaseStamina;
                 _healthGame = _staminaGame = 0f;
                 _baselineFailed = _staminaKnown = _healthKnown = false;
             });
@@ -275,8 +295,8 @@ namespace CyriBex.Skills
                 ApplyItems, RestoreItems);
             SyncHook(_attackHook, ref _attackOn, On(_attack, 1f) || On(_tool, 1f),
                 typeof(AttackPatches), null, null);
-            SyncHook(_eatHook, ref _eatOn, On(_eat, 0.5f), typeof(EatPatches), null, null);
-            SyncHook(_slotsHook, ref _slotsOn, RequestedSlotCount() != 3, typeof(SlotPatches), null, null);
+            SyncHook(_eatHook, ref _eatOn, On(_eat, VitalRules.EatAgain), typeof(EatPatches), null, null);
+            SyncHook(_slotsHook, ref _slotsOn, RequestedSlotCount() != VitalRules.FoodSlots, typeof(SlotPatches), null, null);
             // Only the transpiler sets these flags. When the slot hook is off, nothing is
             // rewritten, so the custom row and SlotCount fall back to the game's 3.
             if (!_slotsOn) _canEatCap = _eatFoodCap = false;
@@ -398,10 +418,10 @@ namespace CyriBex.Skills
             if (!_itemsOn) return;
             var objects = ObjectDB.instance;
             if (objects != null)
-                foreach (GameObject data in objects.m_items)
+                foreach (GameObject prefab in objects.m_items)
                 {
-                    if (data == null) continue;
-                    var drop = data.GetComponent<ItemDrop>();
+                    if (prefab == null) continue;
+                    var drop = prefab.GetComponent<ItemDrop>();
                     if (drop != null) ScaleItem(drop.m_itemData);
                 }
             // Items lying in the world are scaled as well as database prefabs.
@@ -641,12 +661,12 @@ namespace CyriBex.Skills
             // Both CanEat and EatFood must have been rewritten before more than 3 slots are
             // reported. Otherwise the two methods could disagree about the cap, so the game's 3 is
             // kept.
-            return _slotsOn && _canEatCap && _eatFoodCap ? RequestedSlotCount() : 3;
+            return _slotsOn && _canEatCap && _eatFoodCap ? RequestedSlotCount() : VitalRules.FoodSlots;
         }
 
         private static int RequestedSlotCount()
         {
-            return VitalRules.Slots(Value(_slots, 3f));
+            return VitalRules.Slots(Value(_slots, VitalRules.FoodSlots));
         }
 
         // Replaces the single constant 3 in a food method with SlotCount().
@@ -750,7 +770,7 @@ namespace CyriBex.Skills
                 // The check compares the remaining time with the burn time, which may itself
                 // already be scaled by the food duration setting.
                 __result = VitalRules.CanEatAgain(__instance.m_time,
-                    data.m_foodBurnTime, Value(_eat, 0.5f));
+                    data.m_foodBurnTime, Value(_eat, VitalRules.EatAgain));
             }
         }
 
@@ -814,7 +834,7 @@ namespace CyriBex.Skills
             /// Eight cells are built once. Update shows as many as VitalRules.Shown allows and
             /// hides the rest.
             /// </summary>
-            private const int Capacity = 8;
+            private const int Capacity = VitalRules.ShownMax;
 
             private Image[] _icons;
             private TextMeshProUGUI[] _times;

@@ -370,12 +370,12 @@ namespace CyriBex.Core
             return Vector3.Distance(fish.transform.position, flo.transform.position) <= fish.m_baitRange;
         }
 
-        /// The chance the float's bait takes the fish; chance is set when the bait is one it takes.
-        public static float BaitChance(Fish fish, FishingFloat flo, ref bool chance)
+        /// The chance the float's bait takes the fish; correctBait is set when the bait is one it takes.
+        public static float BaitChance(Fish fish, FishingFloat flo, ref bool correctBait)
         {
             string bait = flo.m_bait == null ? null : flo.m_bait.m_shared.m_name;
             foreach (var entry in fish.m_baits)
-                if (entry.m_bait != null && entry.m_bait.m_itemData.m_shared.m_name == bait) { chance = true; return entry.m_chance; }
+                if (entry.m_bait != null && entry.m_bait.m_itemData.m_shared.m_name == bait) { correctBait = true; return entry.m_chance; }
             return 0f;
         }
     }
