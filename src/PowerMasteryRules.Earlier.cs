@@ -239,21 +239,21 @@ namespace CyriBex.Skills
    var missing = new List<MasteryStat>();
    // Null or empty unbound means nothing is reported.
    if (unbound == null || unbound.Count == 0) return missing;
-   foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+   foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
     if (Total(power, level, stat, strength) != 0f && Components(stat).Length > 0 && !ReadBack(stat, unbound)) missing.Add(stat);
    return missing;
   }
   public static string DescribeUnverified(string power, int level, float strength = 100f, ICollection<MasteryStat> unbound = null)
   {
    var parts = new List<string>();
-   foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+   foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
     if (Total(power, level, stat, strength) != 0f && !ReadBack(stat, unbound)) parts.Add(stat.ToString());
    return "[" + string.Join(" ", parts.ToArray()) + "]";
   }
   public static string Describe(string power, int level, float strength = 100f)
   {
    var parts = new List<string>();
-   foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+   foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
    {
     float value = Total(power, level, stat, strength);
     if (value != 0f) parts.Add(stat + "=" + value.ToString("0.##", CultureInfo.InvariantCulture));
@@ -440,7 +440,7 @@ namespace CyriBex.Skills
   {
     if (level <= 0) return "";
     var parts = new List<string>();
-    foreach (MasteryStat stat in (MasteryStat[])Enum.GetValues(typeof(MasteryStat)))
+    foreach (MasteryStat stat in Enum.GetValues(typeof(MasteryStat)))
     {
       // MappedDelta already folds AllRegen and IceSpeed into the regen and Speed totals, so
       // listing them too would count them twice.

@@ -490,7 +490,7 @@ public class Fish : MonoBehaviour
     public FishingFloat m_hookedTo;
     public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
     public bool IsEscaping() { return m_escaping; }
-    public void OnHooked(FishingFloat ff) { m_hookedTo = ff; }
+    public void OnHooked(FishingFloat fishingFloat) { m_hookedTo = fishingFloat; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(Humanoid character) { return character != null && character.Pickup(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -24,7 +24,7 @@ namespace UnityEngine
     public class Camera : Behaviour { public static Camera main; }
     public class Canvas : Behaviour { public static void ForceUpdateCanvases() { } public int sortingOrder; public bool overrideSorting; }
     public class CanvasGroup : Component { public float alpha = 1f; public bool interactable = true, blocksRaycasts = true, ignoreParentGroups; }
-    public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
+    public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera); }
     public class AudioClip : Object { public float length; }
     public class AudioSource : Behaviour
     {
