@@ -52,9 +52,9 @@ internal static class PowerHud {
         // In batch mode there is no HUD, so the Harmony patches are skipped while the settings
         // hooks and board feed stay wired.
         if (!UnityEngine.Application.isBatchMode) {
-            Harmony patch = new Harmony("miteren.cyribex.skills.powerhud");
-            patch.PatchAll(typeof(Patches));
-            LedgerTrack.Patch(patch, "skills powers HUD");
+            Harmony harmony = new Harmony("miteren.cyribex.skills.powerhud");
+            harmony.PatchAll(typeof(Patches));
+            LedgerTrack.Patch(harmony, "skills powers HUD");
         }
         // Teardown unsubscribes every handler registered above, removes all rows and empties the
         // caches, so a later Init starts empty.

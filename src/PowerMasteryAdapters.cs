@@ -35,9 +35,9 @@ internal static class PowerMasteryAdapters {
         StatSources.Register(Stat.ToolDiscount, StatSource.World, (player) =>
             ToolDiscount(player, player?.GetCurrentWeapon()));
         StatSources.Register(Stat.WorkSpeed, StatSource.World, WorkSpeed);
-        Harmony patch = new Harmony("miteren.cyribex.skills.masteryadapters");
-        patch.PatchAll(typeof(Patches));
-        LedgerTrack.Patch(patch, "skills mastery adapters");
+        Harmony harmony = new Harmony("miteren.cyribex.skills.masteryadapters");
+        harmony.PatchAll(typeof(Patches));
+        LedgerTrack.Patch(harmony, "skills mastery adapters");
     }
 
     private static bool Local(Player player) {
